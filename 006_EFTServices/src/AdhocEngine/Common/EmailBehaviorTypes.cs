@@ -1,0 +1,9 @@
+namespace CaldaVel.EFTAdhoc.Common{
+    public enum EmailBehaviorTypes{
+        UsernameAndPasswordInOneEmailToRecipient = 1,
+        UsernameAndPasswordInSeperateEmailsToRecipient = 2, 
+        UsernameAndPasswordInSeperateEmailsToSender = 3,
+        UsernameToRecipientAndPasswordToSender = 4,
+        SingleClickAuthentication = 5
+    }
+}

@@ -1,0 +1,6 @@
+namespace CaldaVel.EFTAdhoc.Common{
+    public enum EmailTemplateTypes{        
+        HTML,
+        PlainText
+    }
+}

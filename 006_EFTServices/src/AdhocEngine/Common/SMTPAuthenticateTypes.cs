@@ -1,0 +1,7 @@
+namespace CaldaVel.EFTAdhoc.Common{
+    public enum SMTPAuthenticateTypes{
+        Anonymous=0,
+        BasicDigest=1,
+        NTLMChallenge=2
+    }
+}

@@ -1,0 +1,6 @@
+namespace CaldaVel.EFTServices {
+    public interface IAuthenticationManagerDatabaseConfiguration {
+        string GetConfigurationString();
+        bool useEncryptPasswords();
+    }
+}

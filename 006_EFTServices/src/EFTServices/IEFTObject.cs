@@ -1,0 +1,9 @@
+namespace CaldaVel.EFTServices {
+        public interface IEFTObject {
+            bool Exist();
+            void Load();
+            void Save();
+            void Delete();
+        }
+   
+}

@@ -1,0 +1,9 @@
+namespace CaldaVel.EFTServices {
+    public enum PermissionOperatorTypes{
+         OR,
+         AND,
+         NOR,
+         NAND,
+         XOR         
+    }
+}

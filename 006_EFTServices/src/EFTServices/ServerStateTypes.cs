@@ -1,0 +1,7 @@
+namespace CaldaVel.EFTServices {
+    public enum ServerStateTypes {
+        Disconnected=0,
+        Connected
+        
+    }
+}
