@@ -7,7 +7,7 @@ packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //'
 mkdir -p run
 status=0
 mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-  tests/Program.Tests/bin/Debug/net48/Program.Tests.dll -noappdomain -xml run/tests.xml || status=$?
+  tests/Program.Tests/bin/Debug/net48/Program.Tests.dll -noshadow -xml run/tests.xml || status=$?
 python3 - <<'PY'
 import xml.etree.ElementTree as ET
 a = ET.parse("run/tests.xml").getroot().find("assembly")

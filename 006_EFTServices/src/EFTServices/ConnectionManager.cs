@@ -80,7 +80,8 @@ namespace CaldaVel.EFTServices
                                 connection.IServer.Close();
 
                                 // release server
-                                while (System.Runtime.InteropServices.Marshal.ReleaseComObject(connection.IServer) > 0) ;
+                                if (System.Runtime.InteropServices.Marshal.IsComObject(connection.IServer))
+                                    while (System.Runtime.InteropServices.Marshal.ReleaseComObject(connection.IServer) > 0) ;
 
                                 connection.IServer = null;
                                 connection._State = ServerStateTypes.Disconnected;
@@ -144,6 +145,22 @@ namespace CaldaVel.EFTServices
         }
         
         /// <summary>
+        /// Registers the connection pool performance counters where they don't exist yet
+        /// </summary>
+        static private void RegisterCounters()
+        {
+            if (!PerformanceCounterCategory.Exists(@"EFT$SFTPCOMINTERFACE:Connections"))
+            {
+                CounterCreationDataCollection counters = new CounterCreationDataCollection();
+                foreach (string name in new string[] { "NumberofPooledConnections", "NumberofActiveConnections", "NumberofInactiveConnections", "NumberofDeadConnections" })
+                {
+                    counters.Add(new CounterCreationData(name, name, PerformanceCounterType.NumberOfItems32));
+                }
+                PerformanceCounterCategory.Create(@"EFT$SFTPCOMINTERFACE:Connections", "EFT Server connection pool", PerformanceCounterCategoryType.MultiInstance, counters);
+            }
+        }
+
+        /// <summary>
         /// Search ConnectionPool for avaialable, unused, connection
         /// </summary>
         /// <returns>Connection in the connection pool</returns>
@@ -153,6 +170,7 @@ namespace CaldaVel.EFTServices
             {
                 PerformanceCounter NumberofPooledConnections;
                 Connection newConnection;
+                RegisterCounters();
                 NumberofPooledConnections = new PerformanceCounter(@"EFT$SFTPCOMINTERFACE:Connections", "NumberofPooledConnections", CurrentProcess.ProcessName, false);           
 
                 // If Health Thread has not been started yet, start it

@@ -51,7 +51,7 @@ namespace CaldaVel.EFTAdhoc.Common
             }
             else
             {
-                logfile = logfile + "\\SAT_" + DateTime.Now.Day + "_" + DateTime.Now.Month + "_" + DateTime.Now.Year + ".log";
+                logfile = Path.Combine(logfile, "SAT_" + DateTime.Now.Day + "_" + DateTime.Now.Month + "_" + DateTime.Now.Year + ".log");
             }
 
             if (!File.Exists(logfile))

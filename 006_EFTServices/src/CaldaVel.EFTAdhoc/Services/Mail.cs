@@ -17,7 +17,7 @@ namespace CaldaVel.EFTAdhoc.Services
         {
             string sReplace = "";
             
-            if (Configuration.MailContent.EmailTemplateFormat == EmailTemplateFormats.HTML)
+            if (Configuration.MailContent.EmailTemplateFormat == EmailTemplateTypes.HTML)
             {
                 if (type == EmailNotificationTemplateTypes.UsernamePasswordTemplate)
                 {
@@ -270,7 +270,7 @@ namespace CaldaVel.EFTAdhoc.Services
                 GlobalFunction.Log(@"START -> Send Message", LogLevelTypes.Events);
                 AlternateView altView;
                 string contentID = "Logo";
-                if (Configuration.MailContent.EmailTemplateFormat == EmailTemplateFormats.HTML)
+                if (Configuration.MailContent.EmailTemplateFormat == EmailTemplateTypes.HTML)
                 {
                     altView = AlternateView.CreateAlternateViewFromString(Convert.ToString(p_message), new System.Net.Mime.ContentType("text/html"));
                     if (!Configuration.MailContent.RemoveImageLogoAttachment && ImageLogoFile != null)
@@ -343,7 +343,7 @@ namespace CaldaVel.EFTAdhoc.Services
                 if (p_SendmeCopy)
                     mailMessage.Bcc.Add(p_From.Trim());
 
-                if (Configuration.MailContent.EmailTemplateFormat == EmailTemplateFormats.HTML)
+                if (Configuration.MailContent.EmailTemplateFormat == EmailTemplateTypes.HTML)
                     mailMessage.IsBodyHtml = true;
                 else
                     mailMessage.IsBodyHtml = false;

@@ -1,6 +1,6 @@
 using System;
 using System.Diagnostics;
-using CaldaVel.EFTAdhoc.Common.Configuration;
+using static CaldaVel.EFTAdhoc.Common.Configuration;
 
 namespace CaldaVel.EFTServices
 {
@@ -227,7 +227,10 @@ namespace CaldaVel.EFTServices
         }
 
         public void SavePermissions(PermissionSet perm)
-        { }
+        {
+            perm.Client = UserName;
+            new Site(SiteName).SetPermissions(perm, false);
+        }
 
         public void SaveConnectionSettings()
         {

@@ -82,7 +82,7 @@ namespace CaldaVel.EFTServices {
             user.ConnectionsSettings.FTP = EnableFTP;
             user.ConnectionsSettings.FTPS = EnableFTPS;
             user.ConnectionsSettings.SFTP = EnableSFTP;
-            user.ConnectionsSettings.WTC = EnableHTTP;
+            user.ConnectionsSettings.WTC = EnableWTC;
 
             user.Save();
 

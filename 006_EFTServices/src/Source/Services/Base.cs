@@ -1,6 +1,6 @@
 using System;
 using CaldaVel.EFTAdhoc.Common;
-using CaldaVel.EFTAdhoc.Common.Configuration;
+using static CaldaVel.EFTAdhoc.Common.Configuration;
 
 namespace CaldaVel.EFTServices
 {

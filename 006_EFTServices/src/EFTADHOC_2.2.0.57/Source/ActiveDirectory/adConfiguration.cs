@@ -4,7 +4,7 @@ using System.Security.Principal;
 using System.DirectoryServices;
 using CaldaVel.EFTAdhoc;
 using CaldaVel.EFTAdhoc.Common;
-using CaldaVel.EFTAdhoc.Common.Configuration;
+using static CaldaVel.EFTAdhoc.Common.Configuration;
 
 namespace CaldaVel.EFTAdhoc.ActiveDirectory
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Interop.SFTPCOMINTERFACELib;
 using System.Web;
 using CaldaVel.EFTAdhoc.Common;
 using System.IO;
@@ -13,7 +12,7 @@ using System.Configuration;
 using System.Security.Principal;
 
 using CaldaVel.EFTAdhoc.ActiveDirectory;
-using CaldaVel.EFTAdhoc.Common.Configuration;
+using static CaldaVel.EFTAdhoc.Common.Configuration;
 
 namespace CaldaVel.EFTAdhoc.Services
 {
@@ -137,7 +136,7 @@ namespace CaldaVel.EFTAdhoc.Services
             GlobalFunction.Log("START -> ReportProblem", LogLevelTypes.Events);
 
             String strBody;
-            if (MailContent.EmailTemplateFormat == EmailTemplateTypeFormat.HTML)
+            if (MailContent.EmailTemplateFormat == EmailTemplateTypes.HTML)
             {
                 strBody = objMail.GetMailContentFromTemplate(MailContent.ErrorReportTemplate);
             }
@@ -190,7 +189,7 @@ namespace CaldaVel.EFTAdhoc.Services
 
                 foreach (EFTFileInfo objTempFile in TemporaryUploadedFiles)
                 {
-                    if (MailContent.EmailTemplateFormat == EmailTemplateTypeFormat.HTML)
+                    if (MailContent.EmailTemplateFormat == EmailTemplateTypes.HTML)
                     {
                         strFileList += objTempFile.Filename + "<BR>";
                     }
@@ -208,7 +207,7 @@ namespace CaldaVel.EFTAdhoc.Services
 
 
 
-                if (MailContent.EmailTemplateFormat == EmailTemplateTypeFormat.HTML)
+                if (MailContent.EmailTemplateFormat == EmailTemplateTypes.HTML)
                 {
                     objMail.MailValues.Add(@"\%NOTES\%", HttpUtility.HtmlEncode(Body).Replace("\n", "<BR>"));
                     objMail.MailValues.Add(@"\%SUBJECT\%", HttpUtility.HtmlEncode(Subject));
@@ -237,7 +236,7 @@ namespace CaldaVel.EFTAdhoc.Services
                 objMail.MailValues.Add(@"\%USERNAME\%", TemporaryUserName);
 
                 //if in text mode we must not encode the password
-                if (MailContent.EmailTemplateFormat == EmailTemplateTypeFormat.HTML)
+                if (MailContent.EmailTemplateFormat == EmailTemplateTypes.HTML)
                 {
                     objMail.MailValues.Add(@"\%PASSWORD\%", HttpUtility.HtmlEncode(TemporaryPassword));
                 }
@@ -246,7 +245,7 @@ namespace CaldaVel.EFTAdhoc.Services
                     objMail.MailValues.Add(@"\%PASSWORD\%", TemporaryPassword);
                 }
 
-                if (MailContent.EmailTemplateFormat == EmailTemplateTypeFormat.HTML)
+                if (MailContent.EmailTemplateFormat == EmailTemplateTypes.HTML)
                 {
                     if (MailContent.RemoveImageLogoAttachment)
                     {
@@ -273,7 +272,7 @@ namespace CaldaVel.EFTAdhoc.Services
 
 
 
-                if (MailContent.EmailTemplateFormat == EmailTemplateTypeFormat.HTML)
+                if (MailContent.EmailTemplateFormat == EmailTemplateTypes.HTML)
                 {
                     switch (Adhoc.EmailBehavior)
                     {
