@@ -20,13 +20,6 @@ public class EFTServicesTests
         return name;
     }
 
-    private static SFTPCOMINTERFACELib.CISite StandInSite()
-    {
-        var server = new SFTPCOMINTERFACELib.CIServerClass();
-        server.Connect("127.0.0.1", 1100, "admin", "admin");
-        return server.Sites().Item(0);
-    }
-
     [Fact]
     public void ServerListsSitesSwitchesArmAndAudits()
     {
@@ -153,12 +146,12 @@ public class EFTServicesTests
 
         m_site.SetPermissions(new PermissionSet { Folder = folder, Client = group, DirList = true }, false);
         m_site.SetPermissions(new PermissionSet { Folder = folder, Client = user, FileUpload = true, FileDownload = true }, false);
-        var permissions = StandInSite().Permissions.Where(p => p.Folder == folder).ToList();
+        var permissions = TestEnvironment.Permissions(folder);
         Assert.Equal(2, permissions.Count);
         Assert.True(permissions.Single(p => p.Client == group).IsGroup);
         Assert.True(permissions.Single(p => p.Client == user).FileDownload);
         m_site.SetPermissions(new PermissionSet { Folder = folder, Client = user, FileAppend = true }, true);
-        Assert.Equal(user, StandInSite().Permissions.Single(p => p.Folder == folder).Client);
+        Assert.Equal(user, TestEnvironment.Permissions(folder).Single().Client);
 
         m_site.RemoveFolder(folder);
         Assert.False(m_site.doesFolderExist(folder));
@@ -226,7 +219,7 @@ public class EFTServicesTests
         Assert.True(m_site.ValidatePassword(name, "Second-2"));
         user.SetForcePasswordChange(true);
         user.SavePermissions(new PermissionSet { Folder = "/Usr/" + name, FileUpload = true });
-        Assert.True(StandInSite().Permissions.Single(p => p.Folder == "/Usr/" + name && p.Client == name).FileUpload);
+        Assert.True(TestEnvironment.Permissions("/Usr/" + name).Single(p => p.Client == name).FileUpload);
 
         user.Delete();
         Assert.False(user.Exist());

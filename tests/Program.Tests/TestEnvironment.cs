@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using CaldaVel.EFTAdhoc.Common;
 using Xunit;
 
@@ -39,8 +41,50 @@ public static class TestEnvironment
         }
     }
 
+    /// <summary>The SAT engine's settings for the stand-in's site and an SMTP server on 127.0.0.1.</summary>
+    public static void ConfigureEngine(int smtpPort)
+    {
+        Use();
+        Configuration.Adhoc.SiteName = "MySite";
+        Configuration.Adhoc.SettingsLevel = "SAT";
+        Configuration.Adhoc.FileServerHostURL = "http://127.0.0.1/eft/";
+        Configuration.Adhoc.SystemEmail = "sat@example.com";
+        Configuration.Adhoc.AdminsitratorEmail = "admin@example.com";
+        Configuration.Adhoc.Expirydays = 7;
+        Configuration.Adhoc.TempUserNameLength = 12;
+        Configuration.Adhoc.EmailBehavior = EmailBehaviorTypes.UsernameAndPasswordInOneEmailToRecipient;
+        Configuration.Adhoc.PasswordEmailOffset = 0;
+        Configuration.Adhoc.DefaultPermissionMask = "01000100100";
+        Configuration.Adhoc.UploadPermissionMask = "10100100100";
+        Configuration.Adhoc.PermissionOperator = CaldaVel.EFTServices.PermissionOperatorTypes.OR;
+        Configuration.Adhoc.EnableEmailFiltering = false;
+        Configuration.Adhoc.UseLogFiles = true;
+        Configuration.Adhoc.LogLevel = LogLevelTypes.Verbose;
+        Configuration.Adhoc.LogPath = Path.Combine(Folder, "log");
+        Configuration.MailContent.EmailTemplateFormat = EmailTemplateTypes.HTML;
+        Configuration.MailContent.RemoveImageLogoAttachment = true;
+        Configuration.MailContent.ImageLogoFileName = "logo.gif";
+        Configuration.MailContent.URLPattern = "http://127.0.0.1/sat/";
+        Configuration.SMTP.Server = "127.0.0.1";
+        Configuration.SMTP.Port = smtpPort;
+        Configuration.SMTP.AuthenticateMethod = SMTPAuthenticateTypes.Anonymous;
+        Configuration.SMTP.SendUserName = Configuration.SMTP.SendPassword = null;
+        Configuration.ActiveDirectoryExtensions.SetFromFieldWithEmail = false;
+        Configuration.ActiveDirectoryExtensions.ValidateEmailAddressesFromAD = false;
+        List<string> errors;
+        Assert.True(Configuration.ValidateConfiguration(out errors), string.Join("; ", errors));
+    }
+
+    /// <summary>The permissions the stand-in holds for a folder of the site.</summary>
+    public static List<SFTPCOMINTERFACELib.Permission> Permissions(string folder)
+    {
+        var server = new SFTPCOMINTERFACELib.CIServerClass();
+        server.Connect("127.0.0.1", 1100, "admin", "admin");
+        return server.Sites().Item(0).Permissions.Where(p => p.Folder == folder).ToList();
+    }
+
     /// <summary>Runs the static set-up once; call it first in each test class.</summary>
-    public static void Use() { }
+    public static void Use() { Configuration.EFTServerRemoteAdministration.AdminUsername = "admin"; }
 
     public static string Unique(string prefix) { return prefix + Guid.NewGuid().ToString("N").Substring(0, 8); }
 }

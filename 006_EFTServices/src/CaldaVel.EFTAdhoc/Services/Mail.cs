@@ -223,13 +223,13 @@ namespace CaldaVel.EFTAdhoc.Services
                 if(!String.IsNullOrEmpty(sTemplateFileName))
                     Trace.TraceInformation(string.Format("File {0} not found, The system will use the default email Templates", sTemplateFileName), LogLevelTypes.Error);
                 
-                if (Convert.ToString(sTemplateFileName) == Configuration.MailContent.UsernameMessageTemplate)
+                if (Convert.ToString(sTemplateFileName) == Configuration.MailContent.UsernameMessageTemplate || Convert.ToString(sTemplateFileName) == Configuration.MailContent.UsernameMessageTemplateTextPlain)
                     sReplace = GetDefaultMailContent(EmailNotificationTemplateTypes.UsernameMessageTemplate);
-                if (Convert.ToString(sTemplateFileName) == Configuration.MailContent.PasswordMessageTemplate)
+                if (Convert.ToString(sTemplateFileName) == Configuration.MailContent.PasswordMessageTemplate || Convert.ToString(sTemplateFileName) == Configuration.MailContent.PasswordMessageTemplateTextPlain)
                     sReplace = GetDefaultMailContent(EmailNotificationTemplateTypes.PasswordMessageTemplate);
-                if (Convert.ToString(sTemplateFileName) == Configuration.MailContent.UsernamePasswordTemplate)
+                if (Convert.ToString(sTemplateFileName) == Configuration.MailContent.UsernamePasswordTemplate || Convert.ToString(sTemplateFileName) == Configuration.MailContent.UsernamePasswordTemplateTextPlain)
                     sReplace = GetDefaultMailContent(EmailNotificationTemplateTypes.UsernamePasswordTemplate);
-                if (Convert.ToString(sTemplateFileName) == Configuration.MailContent.SingleClickAuthMessageTemplate)
+                if (Convert.ToString(sTemplateFileName) == Configuration.MailContent.SingleClickAuthMessageTemplate || Convert.ToString(sTemplateFileName) == Configuration.MailContent.SingleClickAuthMessageTemplateTextPlain)
                     sReplace = GetDefaultMailContent(EmailNotificationTemplateTypes.SingleClickAuthMessageTemplate);
                    
                 sReplace = GlobalFunction.FillData(sReplace, MailValues);
