@@ -435,7 +435,7 @@ public partial class _Default : System.Web.UI.Page
     private void SetJavascriptAttributes()
     {
         string script = string.Empty;
-        if (SMTPAuthenticate.SelectedValue == "cdoAnonymous")
+        if (SMTPAuthenticate.SelectedValue == "0")
         {
             script += "\t$('#" + SendUserName.ClientID + "').attr('readonly', true).addClass('readOnly');\n";
             script += "\t$('#" + SendUserName.ClientID + "').addClass('readOnly');\n";

@@ -17,7 +17,8 @@ namespace CaldaVel.EFTAdhoc.Services
         {
             REG_TRIAL = 1,
             REG_EXPIRED = 2,
-            REG_FULL= 3
+            REG_FULL= 3,
+            Enterprise_GOA = 4
         }
         #endregion
 

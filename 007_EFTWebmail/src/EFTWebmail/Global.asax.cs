@@ -57,7 +57,7 @@ namespace EFTWebmail
             }
 
             //now log that the app has started
-            System.Web.HttpRuntime runtime = (System.Web.HttpRuntime)typeof(System.Web.HttpRuntime).InvokeMember("_theRuntime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.GetField, null, null, null);
+            System.Web.HttpRuntime runtime = typeof(System.Web.HttpRuntime).GetField("_theRuntime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)?.GetValue(null) as System.Web.HttpRuntime;
 
             string LogString;
             if (runtime == null)
@@ -71,7 +71,7 @@ namespace EFTWebmail
                 LogString = String.Format("\nApplication_Start() has been called\n_shutDownMessage={0}\r\n\r\n_shutDownStack={1}\n", shutDownMessage, shutDownStack);
             }
 
-            GlobalFunction.Log(LogString, LogLevelTypes.Debug);
+            GlobalFunction.Log(LogString, LogLevelTypes.Verbose);
         }
 
         private void Application_End(object sender, System.EventArgs e)
@@ -83,7 +83,7 @@ namespace EFTWebmail
 
             Application.UnLock();
 
-            System.Web.HttpRuntime runtime = (System.Web.HttpRuntime)typeof(System.Web.HttpRuntime).InvokeMember("_theRuntime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.GetField, null, null, null);
+            System.Web.HttpRuntime runtime = typeof(System.Web.HttpRuntime).GetField("_theRuntime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)?.GetValue(null) as System.Web.HttpRuntime;
 
             string LogString;
             if (runtime == null)
@@ -187,12 +187,12 @@ namespace EFTWebmail
                 }
                 else
                 {
-                    Configuration.Adhoc.PermissionOperator = CaldaVel.EFTServices.PermissionOperatorTypes.PermissionAND;
+                    Configuration.Adhoc.PermissionOperator = CaldaVel.EFTServices.PermissionOperatorTypes.AND;
                 }
             }
             else
             {
-                Configuration.Adhoc.PermissionOperator = CaldaVel.EFTServices.PermissionOperatorTypes.PermissionAND;
+                Configuration.Adhoc.PermissionOperator = CaldaVel.EFTServices.PermissionOperatorTypes.AND;
             }
 
             if (!short.TryParse(MyConfigHelper.GetSetting("TempUserNameLength").Value, out Configuration.Adhoc.TempUserNameLength))
@@ -273,9 +273,9 @@ namespace EFTWebmail
                 Configuration.Adhoc.SystemEmail = "";
             }
 
-            if (!string.IsNullOrEmpty(MyConfigHelper.GetSetting("AdminsitratorEmail").Value))
+            if (!string.IsNullOrEmpty(MyConfigHelper.GetSetting("AdministratorEmail").Value))
             {
-                Configuration.Adhoc.AdminsitratorEmail = MyConfigHelper.GetSetting("AdminsitratorEmail").Value;
+                Configuration.Adhoc.AdminsitratorEmail = MyConfigHelper.GetSetting("AdministratorEmail").Value;
             }
             else
             {
@@ -295,19 +295,19 @@ namespace EFTWebmail
                 Configuration.MailContent.EmailTemplateFormat = CaldaVel.EFTAdhoc.Common.EmailTemplateTypes.EmailTemplateFormatAuto;
             }
 
-            Configuration.MailContent.UsernamePasswordTemplate = HttpContext.Current.Server.MapPath("~/Templates") + "\\" + MyConfigHelper.GetSetting("UsernamePasswordTemplate").Value;
-            Configuration.MailContent.SingleClickAuthMessageTemplate = HttpContext.Current.Server.MapPath("~/Templates") + "\\" + MyConfigHelper.GetSetting("SingleClickAuthMessageTemplate").Value;
-            Configuration.MailContent.UsernameMessageTemplate = HttpContext.Current.Server.MapPath("~/Templates") + "\\" + MyConfigHelper.GetSetting("UsernameMessageTemplate").Value;
-            Configuration.MailContent.PasswordMessageTemplate = HttpContext.Current.Server.MapPath("~/Templates") + "\\" + MyConfigHelper.GetSetting("PasswordMessageTemplate").Value;
-            Configuration.MailContent.UploadNotificationTemplate = HttpContext.Current.Server.MapPath("~/Templates") + "\\" + MyConfigHelper.GetSetting("UploadNotificationTemplate").Value;
-            Configuration.MailContent.ErrorReportTemplate = HttpContext.Current.Server.MapPath("~/Templates") + "\\" + MyConfigHelper.GetSetting("ErrorReportTemplate").Value;
+            Configuration.MailContent.UsernamePasswordTemplate = HttpContext.Current.Server.MapPath("~/Templates") + System.IO.Path.DirectorySeparatorChar + MyConfigHelper.GetSetting("UsernamePasswordTemplate").Value;
+            Configuration.MailContent.SingleClickAuthMessageTemplate = HttpContext.Current.Server.MapPath("~/Templates") + System.IO.Path.DirectorySeparatorChar + MyConfigHelper.GetSetting("SingleClickAuthMessageTemplate").Value;
+            Configuration.MailContent.UsernameMessageTemplate = HttpContext.Current.Server.MapPath("~/Templates") + System.IO.Path.DirectorySeparatorChar + MyConfigHelper.GetSetting("UsernameMessageTemplate").Value;
+            Configuration.MailContent.PasswordMessageTemplate = HttpContext.Current.Server.MapPath("~/Templates") + System.IO.Path.DirectorySeparatorChar + MyConfigHelper.GetSetting("PasswordMessageTemplate").Value;
+            Configuration.MailContent.UploadNotificationTemplate = HttpContext.Current.Server.MapPath("~/Templates") + System.IO.Path.DirectorySeparatorChar + MyConfigHelper.GetSetting("UploadNotificationTemplate").Value;
+            Configuration.MailContent.ErrorReportTemplate = HttpContext.Current.Server.MapPath("~/Templates") + System.IO.Path.DirectorySeparatorChar + MyConfigHelper.GetSetting("ErrorReportTemplate").Value;
 
-            Configuration.MailContent.UsernamePasswordTemplateTextPlain = HttpContext.Current.Server.MapPath("~/Templates") + "\\" + MyConfigHelper.GetSetting("UsernamePasswordTemplateTextPlain").Value;
-            Configuration.MailContent.SingleClickAuthMessageTemplateTextPlain = HttpContext.Current.Server.MapPath("~/Templates") + "\\" + MyConfigHelper.GetSetting("SingleClickAuthMessageTemplateTextPlain").Value;
-            Configuration.MailContent.UsernameMessageTemplateTextPlain = HttpContext.Current.Server.MapPath("~/Templates") + "\\" + MyConfigHelper.GetSetting("UsernameMessageTemplateTextPlain").Value;
-            Configuration.MailContent.PasswordMessageTemplateTextPlain = HttpContext.Current.Server.MapPath("~/Templates") + "\\" + MyConfigHelper.GetSetting("PasswordMessageTemplateTextPlain").Value;
-            Configuration.MailContent.UploadNotificationTemplateTextPlain = HttpContext.Current.Server.MapPath("~/Templates") + "\\" + MyConfigHelper.GetSetting("UploadNotificationTemplateTextPlain").Value;
-            Configuration.MailContent.ErrorReportTemplateTextPlain = HttpContext.Current.Server.MapPath("~/Templates") + "\\" + MyConfigHelper.GetSetting("ErrorReportTemplateTextPlain").Value;
+            Configuration.MailContent.UsernamePasswordTemplateTextPlain = HttpContext.Current.Server.MapPath("~/Templates") + System.IO.Path.DirectorySeparatorChar + MyConfigHelper.GetSetting("UsernamePasswordTemplateTextPlain").Value;
+            Configuration.MailContent.SingleClickAuthMessageTemplateTextPlain = HttpContext.Current.Server.MapPath("~/Templates") + System.IO.Path.DirectorySeparatorChar + MyConfigHelper.GetSetting("SingleClickAuthMessageTemplateTextPlain").Value;
+            Configuration.MailContent.UsernameMessageTemplateTextPlain = HttpContext.Current.Server.MapPath("~/Templates") + System.IO.Path.DirectorySeparatorChar + MyConfigHelper.GetSetting("UsernameMessageTemplateTextPlain").Value;
+            Configuration.MailContent.PasswordMessageTemplateTextPlain = HttpContext.Current.Server.MapPath("~/Templates") + System.IO.Path.DirectorySeparatorChar + MyConfigHelper.GetSetting("PasswordMessageTemplateTextPlain").Value;
+            Configuration.MailContent.UploadNotificationTemplateTextPlain = HttpContext.Current.Server.MapPath("~/Templates") + System.IO.Path.DirectorySeparatorChar + MyConfigHelper.GetSetting("UploadNotificationTemplateTextPlain").Value;
+            Configuration.MailContent.ErrorReportTemplateTextPlain = HttpContext.Current.Server.MapPath("~/Templates") + System.IO.Path.DirectorySeparatorChar + MyConfigHelper.GetSetting("ErrorReportTemplateTextPlain").Value;
 
             if (!bool.TryParse(MyConfigHelper.GetSetting("RemoveImageLogoAttachment").Value, out Configuration.MailContent.RemoveImageLogoAttachment))
             {
@@ -317,7 +317,7 @@ namespace EFTWebmail
             // Filename is filename without path; if it is missing, the logo attachment is removed
             if (!string.IsNullOrEmpty(MyConfigHelper.GetSetting("ImageLogoFileName").Value))
             {
-                Configuration.MailContent.ImageLogoFileName = HttpContext.Current.Server.MapPath("~/Templates") + "\\" + MyConfigHelper.GetSetting("ImageLogoFileName").Value;
+                Configuration.MailContent.ImageLogoFileName = HttpContext.Current.Server.MapPath("~/Templates") + System.IO.Path.DirectorySeparatorChar + MyConfigHelper.GetSetting("ImageLogoFileName").Value;
             }
             else
             {
@@ -345,7 +345,7 @@ namespace EFTWebmail
             }
             else
             {
-                Configuration.SMTP.AuthenticateMethod = CaldaVel.EFTAdhoc.Common.SMTPAuthenticateTypes.Disabled;
+                Configuration.SMTP.AuthenticateMethod = CaldaVel.EFTAdhoc.Common.SMTPAuthenticateTypes.Anonymous;
             }
 
             Configuration.SMTP.SendUserName = MyConfigHelper.GetSetting("SendUserName").Value;

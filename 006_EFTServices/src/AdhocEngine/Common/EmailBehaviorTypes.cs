@@ -1,5 +1,6 @@
 namespace CaldaVel.EFTAdhoc.Common{
     public enum EmailBehaviorTypes{
+        Default = 0,
         UsernameAndPasswordInOneEmailToRecipient = 1,
         UsernameAndPasswordInSeperateEmailsToRecipient = 2, 
         UsernameAndPasswordInSeperateEmailsToSender = 3,

@@ -1,6 +1,7 @@
 namespace CaldaVel.EFTAdhoc.Common{
     public enum EmailTemplateTypes{        
         HTML,
-        PlainText
+        PlainText,
+        EmailTemplateFormatAuto
     }
 }

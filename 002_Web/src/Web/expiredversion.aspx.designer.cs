@@ -1,0 +1,4 @@
+public partial class ExpiredVersion
+{
+    protected global::System.Web.UI.WebControls.Label lblTechError;
+}
