@@ -82,10 +82,13 @@ public class WebTests : IClassFixture<WebHost>
 
         WebHost.Page security = Tab("SecurityPolicy");
         Assert.Equal("1", security.Value("EmailBehavior"));
-        Assert.Equal("7", security.Value("Expirydays"));
-        Assert.True(security.Checked("DefaultPermissionMask_Download") && security.Checked("DefaultPermissionMask_ShowFilesAndFolders"));
-        Assert.False(security.Checked("DefaultPermissionMask_Upload"));
-        Assert.True(security.Checked("UploadPermissionMask_Upload") && security.Checked("UploadPermissionMask_Append"));
+        Assert.Equal(m_web.Setting("Expirydays"), security.Value("Expirydays"));
+        string download = m_web.Setting("DefaultPermissionMask"), upload = m_web.Setting("UploadPermissionMask");
+        Assert.Equal(download[0] == 'x', security.Checked("DefaultPermissionMask_Upload"));
+        Assert.Equal(download[1] == 'x', security.Checked("DefaultPermissionMask_Download"));
+        Assert.Equal(download[8] == 'x', security.Checked("DefaultPermissionMask_ShowFilesAndFolders"));
+        Assert.Equal(upload[0] == 'x', security.Checked("UploadPermissionMask_Upload"));
+        Assert.Equal(upload[2] == 'x', security.Checked("UploadPermissionMask_Append"));
         Assert.Equal("", security.Value("DestinationDomainBox"));
 
         WebHost.Page ldap = Tab("LDAP");
@@ -190,5 +193,26 @@ f.onload = function () {
         m_web.PostBack(general, Center + "btnSaveGeneral", new Dictionary<string, string> { [Center + "EFTSite"] = "MySite", [Center + "LogLevel"] = "4" });
         Assert.Contains("lblErrMsg", AfterRestart("Error.aspx", "lblErrMsg").Html);
         Assert.Contains("Could not get HttpRuntime, but application_end is happening.", m_web.Log);
+    }
+
+    [Fact]
+    public void StartUpReportsMissingDirectorySettingsWhenTheFromFieldComesFromTheDirectory()
+    {
+        WebHost.Page ldap = Tab("LDAP");
+        var empty = new Dictionary<string, string>
+        {
+            [Center + "SetFromFieldWithEmail"] = "on", [Center + "Attributes"] = "", [Center + "SearchFilter"] = "", [Center + "SenderEmailDisplayAttribute"] = "",
+        };
+        m_web.PostBack(ldap, Center + "btnSaveLDAP", empty);
+        Assert.Equal("True", m_web.Setting("SetFromFieldWithEmail"));
+        WebHost.Page gated = AfterRestart("Error.aspx", "ErrorBulletedList");
+        Assert.Contains("Path, SearchFilter, Attributes or SenderEmailDisplayAttribute of the ActiveConfiguration section is missing or is Empty", gated.Html);
+
+        m_web.PostBack(Tab("LDAP"), Center + "btnSaveLDAP", new Dictionary<string, string>
+        {
+            [Center + "SetFromFieldWithEmail"] = null, [Center + "Attributes"] = "mail", [Center + "SearchFilter"] = "(uid=%USER.LOGIN%)", [Center + "SenderEmailDisplayAttribute"] = "mail",
+        });
+        Assert.Equal("False", m_web.Setting("SetFromFieldWithEmail"));
+        Assert.Contains("lblErrMsg", AfterRestart("Error.aspx", "lblErrMsg").Html);
     }
 }

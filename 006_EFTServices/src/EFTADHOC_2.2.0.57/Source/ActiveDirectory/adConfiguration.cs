@@ -165,6 +165,10 @@ namespace CaldaVel.EFTAdhoc.ActiveDirectory
 
           ds.SearchScope = m_sScope;
           ds.Filter = m_sSearchFilter;
+          foreach (String attribute in (m_sAttributes ?? "").Split(','))
+          {
+              if (attribute.Trim() != "") ds.PropertiesToLoad.Add(attribute.Trim());
+          }
 
           return ds.FindOne();
       }

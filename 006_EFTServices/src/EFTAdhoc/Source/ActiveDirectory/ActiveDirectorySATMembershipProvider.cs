@@ -50,6 +50,10 @@ namespace CaldaVel.EFTAdhoc.ActiveDirectory
             }
 
             admp = new ActiveDirectoryMembershipProvider();
+            NameValueCollection adConfig = new NameValueCollection(config);
+            adConfig.Remove("connectionConfiguredDomainAccount");
+            adConfig.Remove("domainKey");
+            admp.Initialize(name, adConfig);
 
             // Call the base class's Initialize method
             base.Initialize(name, config);
