@@ -27,6 +27,8 @@ namespace AjaxControlToolkit
         public string WarningIconImageUrl { get; set; }
         public string CloseImageUrl { get; set; }
 
+        private BaseValidator Validator { get { return NamingContainer.FindControl(TargetControlID) as BaseValidator; } }
+
         protected override void OnPreRender(System.EventArgs e)
         {
             base.OnPreRender(e);
@@ -36,14 +38,14 @@ namespace AjaxControlToolkit
         protected override void AddAttributesToRender(HtmlTextWriter writer)
         {
             base.AddAttributesToRender(writer);
-            BaseValidator validator = NamingContainer.FindControl(TargetControlID) as BaseValidator;
+            BaseValidator validator = Validator;
             if (validator != null) writer.AddAttribute("data-validator", validator.ClientID);
             writer.AddStyleAttribute(HtmlTextWriterStyle.Display, validator != null && !validator.IsValid ? "block" : "none");
         }
 
         protected override void RenderContents(HtmlTextWriter writer)
         {
-            BaseValidator validator = NamingContainer.FindControl(TargetControlID) as BaseValidator;
+            BaseValidator validator = Validator;
             writer.AddAttribute(HtmlTextWriterAttribute.Src, ResolveClientUrl(WarningIconImageUrl ?? ""));
             writer.AddAttribute(HtmlTextWriterAttribute.Alt, "");
             writer.RenderBeginTag(HtmlTextWriterTag.Img);

@@ -3,7 +3,6 @@
 // The MIC is base64 SHA-1 of the EDI content followed by ", sha1"; the MDN is plain text.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 

@@ -28,7 +28,7 @@ public class ActiveDirectoryTests : IClassFixture<LdapServer>
             ms_entriesAdded = true;
         }
         AD.ConnectionSettingEnabled = true;
-        AD.ConnectionSetting.Path = ldap.Path_;
+        AD.ConnectionSetting.Path = ldap.Url;
         AD.ConnectionSetting.AuthenticationMethod = "None";
         AD.ConnectionSetting.DomainAdminUser = "";
         AD.ConnectionSetting.DomainAdminPass = GlobalFunction.Encode64("");
@@ -53,7 +53,7 @@ public class ActiveDirectoryTests : IClassFixture<LdapServer>
         AD.ConnectionSetting.DomainAdminPass = GlobalFunction.Encode64("secret");
         AD.QuerySetting.Scope = "OneLevel";
         adUser user = LoadedUser();
-        Assert.Equal(m_ldap.Path_, user.Path);
+        Assert.Equal(m_ldap.Url, user.Path);
         Assert.Equal(System.DirectoryServices.AuthenticationTypes.Secure, user.AuthenticationType);
         Assert.Equal(System.DirectoryServices.SearchScope.OneLevel, user.Scope);
         Assert.Equal("secret", user.DomainAdminPass);

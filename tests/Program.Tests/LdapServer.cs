@@ -33,7 +33,7 @@ public class LdapServer : IDisposable
         Add("dn: " + Base + "\nobjectClass: dcObject\nobjectClass: organization\ndc: example\no: Example\n");
     }
 
-    public string Path_ { get { return "LDAP://127.0.0.1:" + Port + "/" + Base; } }
+    public string Url { get { return "LDAP://127.0.0.1:" + Port + "/" + Base; } }
 
     /// <summary>Adds LDIF entries as the directory's administrator.</summary>
     public void Add(string ldif)

@@ -40,10 +40,9 @@ function SetFromFieldWithEmail_OnClick(checkBox, lockFromField, attributes, sear
 // Mono's validation script does not set Page_IsValid, which the save buttons read: have Page_ClientValidate set it.
 $(function () {
     var validate = window.Page_ClientValidate;
-    if (validate && !validate.setsPageIsValid) {
+    if (validate) {
         window.Page_ClientValidate = function (group) {
             return window.Page_IsValid = validate.apply(this, arguments);
         };
-        window.Page_ClientValidate.setsPageIsValid = true;
     }
 });
