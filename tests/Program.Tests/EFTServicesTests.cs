@@ -72,6 +72,20 @@ public class EFTServicesTests
     }
 
     [Fact]
+    public void SiteSaveWithoutRootFolderKeepsTheSitesRoot()
+    {
+        string name = TestEnvironment.Unique("site");
+        string root = Path.Combine(TestEnvironment.Folder, name);
+        new Site(name) { RootFolder = root, Ports = new[] { 3991 } }.Save();
+        new Site(name) { Ports = new[] { 3992 } }.Save();
+        var loaded = new Site(name);
+        loaded.Load();
+        Assert.Equal(root, loaded.RootFolder);
+        Assert.Equal(new[] { 3992 }, loaded.Ports);
+        loaded.Delete();
+    }
+
+    [Fact]
     public void SiteManagesUsersAndPasswords()
     {
         long before = m_site.CountUsers();
@@ -256,6 +270,21 @@ public class EFTServicesTests
     }
 
     [Fact]
+    public void UpdateDetailStoresCustomFieldsAndEachSettingsOwnFlag()
+    {
+        string name = NewUser();
+        UserHelper.UpdateDetail("MySite", (bool?)true, name, "", true, "/Usr/" + name, false, false, "", "", "Badge", "b@example.com",
+            false, false, false, false, false, false, true, "badge 311", "", "");
+#pragma warning disable 618
+        UserHelper.UpdateDetail("MySite", name, "", false, "/Usr/" + name, false, false, "", "", "Badge", "b@example.com",
+            false, false, false, false, false, false, true);
+#pragma warning restore 618
+        User user = UserHelper.GetDetail("MySite", name);
+        Assert.Equal("badge 311", user.CustomField1);
+        Assert.Equal(new EFTAdvBool(false, false), user.HasHomeFolder);
+    }
+
+    [Fact]
     public void UserTemplateSavesLoadsAndDeletes()
     {
         string name = TestEnvironment.Unique("level");
@@ -279,6 +308,22 @@ public class EFTServicesTests
         Assert.False(template.Exist());
         Assert.Throws<ApplicationException>(() => template.GetUserNames());
         Assert.ThrowsAny<Exception>(() => new UserTemplate("NoSuchSite", name).Exist());
+    }
+
+    [Fact]
+    public void UserTemplateLoadAndSaveKeepsEachGeneralSetting()
+    {
+        string name = TestEnvironment.Unique("level");
+        new UserTemplate("MySite", name) { HomeFolder = "/" + name + "/", IsHomeFolderRoot = true, AllowChangePassword = true }.Save();
+        var level = new UserTemplate("MySite", name);
+        level.Load();
+        level.IsHomeFolderRoot = false;
+        level.Save();
+        level = new UserTemplate("MySite", name);
+        level.Load();
+        level.LoadSecuritySettings();
+        Assert.False(level.IsHomeFolderRoot);
+        Assert.True(level.AllowChangePassword);
     }
 
     private class PoolUser : Base

@@ -43,7 +43,7 @@ namespace CaldaVel.EFTServices
                 int port = (Ports != null && Ports.Length > 0) ? Ports[0] : 0;
                 if (LoadInterface())
                 {
-                    Connection.ISite.SetRootFolder(RootFolder);
+                    if (!String.IsNullOrEmpty(RootFolder)) Connection.ISite.SetRootFolder(RootFolder);
                     Connection.ISite.IP = HomeIP;
                     Connection.ISite.Port = port;
                     Connection.ISite.AutoStart = isAutoStart;

@@ -83,6 +83,7 @@ namespace CaldaVel.EFTServices{
                     HasHomeFolder = Connection.IUserSettingTemplate.GetHomeDir(out isinherited);
                     HomeFolder = Connection.IUserSettingTemplate.GetHomeDirString();
                     IsHomeFolderRoot = Connection.IUserSettingTemplate.GetHomeDirIsRoot(out isinherited);
+                    AllowChangePassword = Connection.IUserSettingTemplate.GetChangePwd(out isinherited);
                     
                     LoadConnectionSettings();
                    
@@ -194,6 +195,9 @@ namespace CaldaVel.EFTServices{
 
                 if (IsHomeFolderRoot) {
                     Connection.IUserSettingTemplate.SetHomeDirIsRoot(SFTPCOMINTERFACELib.SFTPAdvBool.ADV_TRUE);
+                }
+                else {
+                    Connection.IUserSettingTemplate.SetHomeDirIsRoot(SFTPCOMINTERFACELib.SFTPAdvBool.ADV_FALSE);
                 }
                 
                 if (HasHomeFolder) {

@@ -421,7 +421,7 @@ namespace CaldaVel.EFTServices
         {
             EFTAdvBool temp;
             temp.Value = value;
-            temp.Inherited = this.Inherited;
+            temp.Inherited = inherited;
 
             this.Inherited = inherited;
             this.Value = value;

@@ -76,6 +76,9 @@ namespace CaldaVel.EFTServices {
             user.Password = Password;
             user.FullName = FullName;
             user.Email = Email;
+            user.CustomField1 = CustomField1;
+            user.CustomField2 = CustomField2;
+            user.CustomField3 = CustomField3;
 
             user.ConnectionsSettings.HTTP = EnableHTTP;
             user.ConnectionsSettings.HTTPS = EnableHTTPS;
