@@ -3,13 +3,17 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Principal;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using CaldaVel.EFTAdhoc.Common;
 using CaldaVel.EFTAdhoc.Services;
 using CaldaVel.EFTServices;
 using SimpleSmtpServer = netDumbster.smtp.SimpleSmtpServer;
 using SmtpMessage = netDumbster.smtp.SmtpMessage;
+using MimeKit;
 using Xunit;
 using Status = CaldaVel.EFTAdhoc.Services.EFTAdhoc.EFTAdhocValidationStatus;
 
@@ -198,8 +202,54 @@ public class SATEngineTests : IDisposable
         }
     }
 
+    /// <summary>Takes one message over SMTP on 127.0.0.1: netDumbster fails on Mono for multipart mail (AlternateView.ContentId is null there).</summary>
+    private static MimeMessage ReceiveOne(Action send)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Configuration.SMTP.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        Task<string> received = Task.Run(() =>
+        {
+            using (TcpClient client = listener.AcceptTcpClient())
+            {
+                var reader = new StreamReader(client.GetStream(), Encoding.UTF8);
+                var writer = new StreamWriter(client.GetStream(), Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
+                var data = new StringBuilder();
+                writer.WriteLine("220 127.0.0.1");
+                for (string line; (line = reader.ReadLine()) != "QUIT"; writer.WriteLine("250 OK"))
+                {
+                    if (line != "DATA") continue;
+                    writer.WriteLine("354 go on");
+                    for (string text; (text = reader.ReadLine()) != "."; ) data.Append(text.StartsWith(".") ? text.Substring(1) : text).Append("\r\n");
+                }
+                writer.WriteLine("221 bye");
+                return data.ToString();
+            }
+        });
+        try { send(); }
+        finally { listener.Stop(); }
+        return MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(received.Result)));
+    }
+
     [Fact]
-    public void SendsFromTemplateFilesWithAuthenticationAndDelaysThePassword()
+    public void HtmlMailCarriesTheLogoUtf8TextAndTheExpiryDays()
+    {
+        Configuration.MailContent.RemoveImageLogoAttachment = false;
+        Configuration.MailContent.ImageLogoPath = m_templates + "/";
+        File.WriteAllBytes(Path.Combine(m_templates, "logo.gif"), new byte[] { 71, 73, 70, 56, 57, 97 });
+        string password;
+        string user = FinalizedAccount(out password);
+        MimeMessage mail = ReceiveOne(() => EFTAdhoc.sendEmailNotifications(user, password, "bob@example.com", "alice@example.com", "", "", "S", "B", false, false, new List<EFTFileInfo>()));
+        TextPart html = mail.BodyParts.OfType<TextPart>().Single(p => p.Text.Contains("cid:"));
+        MimeEntity logo = mail.BodyParts.Single(p => p.ContentId != null);
+        Assert.Equal("utf-8", html.ContentType.Charset, true);
+        Assert.Contains("cid:" + logo.ContentId + "'", html.Text);
+        Assert.Contains("CaldaVel® Secure Ad Hoc Transfer", html.Text);
+        Assert.Contains("expire in 7 days", html.Text);
+    }
+
+    [Fact]
+    public void SendsFromTemplateFilesWithAuthentication()
     {
         File.WriteAllText(Configuration.MailContent.UsernamePasswordTemplateTextPlain, "User %USERNAME% / %PASSWORD% at %URL%; files: %FILE_LIST%; logo [%IMAGE_LOGO%]; expires %EXPIRY_DAYS%");
         Configuration.MailContent.EmailTemplateFormat = EmailTemplateTypes.PlainText;
@@ -210,23 +260,28 @@ public class SATEngineTests : IDisposable
         string user = FinalizedAccount(out password);
         EFTAdhoc.sendEmailNotifications(user, password, "bob@example.com", "alice@example.com", "", "", "S", "B", false, false,
             new List<EFTFileInfo> { new EFTFileInfo("a.txt", 1, DateTime.Now), new EFTFileInfo("b.txt", 2, DateTime.Now) });
-        Assert.Equal("User " + user + " / " + password + " at http://127.0.0.1/sat/; files: a.txt\nb.txt\n; logo []; expires " + DateTime.Today.AddDays(7),
+        Assert.Equal("User " + user + " / " + password + " at http://127.0.0.1/sat/; files: a.txt\nb.txt\n; logo []; expires 7",
             Body(WaitForMail(1).Single()).TrimEnd().Replace("\r\n", "\n"));
 
-        m_smtp.ClearReceivedEmail();
-        Configuration.SMTP.AuthenticateMethod = SMTPAuthenticateTypes.Anonymous;
-        Configuration.Adhoc.EmailBehavior = EmailBehaviorTypes.UsernameAndPasswordInSeperateEmailsToRecipient;
-        Configuration.Adhoc.PasswordEmailOffset = 2;
-        string delayed = FinalizedAccount(out password);
-        EFTAdhoc.sendEmailNotifications(delayed, password, "bob@example.com", "alice@example.com", "", "", "S", "B", false, false, new List<EFTFileInfo>());
-        Assert.Equal(1, m_smtp.ReceivedEmailCount);
-        Assert.Contains(WaitForMail(2), m => Body(m).Contains("Password: " + password));
-
         // A second send, or one for an account not in state 1, is refused.
-        Assert.Throws<ApplicationException>(() => EFTAdhoc.sendEmailNotifications(delayed, password, "bob@example.com", "alice@example.com", "", "", "S", "B", false, false, new List<EFTFileInfo>()));
+        Assert.Throws<ApplicationException>(() => EFTAdhoc.sendEmailNotifications(user, password, "bob@example.com", "alice@example.com", "", "", "S", "B", false, false, new List<EFTFileInfo>()));
         string fresh = EFTAdhoc.GenerateTemporaryAccount();
         EFTAdhoc.createTemporaryUser(fresh, "Pw-12345678");
         Assert.Throws<ApplicationException>(() => EFTAdhoc.sendEmailNotifications(fresh, "Pw-12345678", "bob@example.com", "alice@example.com", "", "", "S", "B", false, false, new List<EFTFileInfo>()));
+    }
+
+    [Fact]
+    public void SendsTheDelayedPasswordMailWhileAnotherThreadLogs()
+    {
+        Configuration.Adhoc.EmailBehavior = EmailBehaviorTypes.UsernameAndPasswordInSeperateEmailsToRecipient;
+        Configuration.Adhoc.PasswordEmailOffset = 1;
+        string password;
+        string user = FinalizedAccount(out password);
+        EFTAdhoc.sendEmailNotifications(user, password, "bob@example.com", "alice@example.com", "", "", "S", "B", false, false, new List<EFTFileInfo>());
+        Assert.Equal(1, m_smtp.ReceivedEmailCount);
+        for (DateTime until = DateTime.Now.AddSeconds(10); m_smtp.ReceivedEmailCount < 2 && DateTime.Now < until; )
+            GlobalFunction.Log("busy", LogLevelTypes.Verbose);
+        Assert.Contains(WaitForMail(2), m => Body(m).Contains("Password: " + password));
     }
 
     [Fact]

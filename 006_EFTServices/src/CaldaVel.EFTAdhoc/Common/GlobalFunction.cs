@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.DirectoryServices;
 using System.Security.Cryptography;
 
@@ -32,6 +33,7 @@ namespace CaldaVel.EFTAdhoc.Common
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void Log(string strVal, LogLevelTypes iLevel)
         {
             if (!Configuration.Adhoc.UseLogFiles || Configuration.Adhoc.LogLevel < iLevel)

@@ -272,7 +272,7 @@ namespace CaldaVel.EFTAdhoc.Services
                 string contentID = "Logo";
                 if (Configuration.MailContent.EmailTemplateFormat == EmailTemplateTypes.HTML)
                 {
-                    altView = AlternateView.CreateAlternateViewFromString(Convert.ToString(p_message), new System.Net.Mime.ContentType("text/html"));
+                    altView = AlternateView.CreateAlternateViewFromString(Convert.ToString(p_message), new System.Net.Mime.ContentType("text/html; charset=utf-8"));
                     if (!Configuration.MailContent.RemoveImageLogoAttachment && ImageLogoFile != null)
                     {
                         if (!ImageLogoFile.Exists)
@@ -288,7 +288,7 @@ namespace CaldaVel.EFTAdhoc.Services
                 }
                 else
                 {
-                    altView = AlternateView.CreateAlternateViewFromString(Convert.ToString(p_message), new System.Net.Mime.ContentType("text/plain"));
+                    altView = AlternateView.CreateAlternateViewFromString(Convert.ToString(p_message), new System.Net.Mime.ContentType("text/plain; charset=utf-8"));
                 }
 
                 GlobalFunction.Log(string.Format("FROM        : [{0}] ", p_From), LogLevelTypes.Verbose);
@@ -302,6 +302,9 @@ namespace CaldaVel.EFTAdhoc.Services
 
                 MailMessage mailMessage = new MailMessage();
                 mailMessage.AlternateViews.Add(altView);
+                // Mono leaves out a view's linked resources (the logo) when the message has no Body.
+                if (altView.LinkedResources.Count > 0)
+                    mailMessage.Body = "";
 
                 if (Configuration.SMTP.AuthenticateMethod == SMTPAuthenticateTypes.PreAuthenticate)
                     SMTP.UseDefaultCredentials = true;

@@ -263,7 +263,7 @@ namespace CaldaVel.EFTAdhoc.Services
 
 
 
-                objMail.MailValues.Add(@"\%EXPIRY_DAYS\%", DateTime.Today.AddDays(Convert.ToInt32(Adhoc.Expirydays)));
+                objMail.MailValues.Add(@"\%EXPIRY_DAYS\%", Adhoc.Expirydays);
                 objMail.MailValues.Add(@"\%FROM\%", From);
                 objMail.MailValues.Add(@"\%SERVER_TIME\%", Convert.ToString(DateTime.Now));
                 objMail.MailValues.Add(@"\%TO_USER_EMAIL\%", To);
