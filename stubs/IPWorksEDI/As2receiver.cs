@@ -1,7 +1,8 @@
 // Stand-in for nsoftware IPWorks EDI's As2receiver (not served by NuGet), with the members 004_part calls.
 // Plain AS2 without S/MIME: certificates are kept, never applied. Headers come from the request; the EDI
-// content (inflated when the message is zlib compressed-data) and any further multipart parts are written
-// to IncomingDir under the file name the message gives, else its Message-ID.
+// content and any further multipart parts are written to IncomingDir under the file name the message gives,
+// else its Message-ID. A zlib compressed-data body is inflated and read as the MIME entity it holds (its own
+// header lines, a blank line, the content), so the EDI type, file name and parts come from that entity.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -45,6 +46,7 @@ namespace nsoftware.IPWorksEDI
             if (string.IsNullOrEmpty(IncomingDir)) throw new IPWorksEDIException("IncomingDir is not set.");
             string contentType = Header("Content-Type");
             byte[] body = m_request;
+            Dictionary<string, string> headers = m_headers;
             CompressionFormat = CompressionFormats.cfNone;
             if (contentType.IndexOf("compressed-data", StringComparison.OrdinalIgnoreCase) >= 0)
             {
@@ -55,7 +57,11 @@ namespace nsoftware.IPWorksEDI
                     deflate.CopyTo(inflated);
                     body = inflated.ToArray();
                 }
-                contentType = "application/edi-x12";
+                string entity = AS2Text.Latin1.GetString(body);
+                int end = entity.IndexOf("\r\n\r\n");
+                headers = AS2Text.ParseFields(end < 0 ? "" : entity.Substring(0, end));
+                body = AS2Text.Latin1.GetBytes(end < 0 ? entity : entity.Substring(end + 4));
+                if (!headers.TryGetValue("Content-Type", out contentType)) contentType = "";
             }
 
             var parts = new List<KeyValuePair<Dictionary<string, string>, byte[]>>();
@@ -75,7 +81,7 @@ namespace nsoftware.IPWorksEDI
             }
             else
             {
-                parts.Add(new KeyValuePair<Dictionary<string, string>, byte[]>(m_headers, body));
+                parts.Add(new KeyValuePair<Dictionary<string, string>, byte[]>(headers, body));
             }
             if (parts.Count == 0) throw new IPWorksEDIException("The request holds no EDI data.");
 

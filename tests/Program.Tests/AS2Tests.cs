@@ -71,14 +71,17 @@ public class AS2Tests
     }
 
     [Fact]
-    public void ReceiverInflatesCompressedData()
+    public void ReceiverInflatesCompressedDataAndReadsTheEntityItHolds()
     {
+        byte[] entity = Encoding.ASCII.GetBytes("Content-Type: application/EDIFACT\r\nContent-Disposition: attachment; filename=\"order.edi\"\r\n\r\n" + Edi);
         var compressed = new MemoryStream();
         compressed.Write(new byte[] { 0x78, 0x9c }, 0, 2);
         using (var deflate = new DeflateStream(compressed, CompressionMode.Compress, true))
-            deflate.Write(Encoding.ASCII.GetBytes(Edi), 0, Edi.Length);
+            deflate.Write(entity, 0, entity.Length);
         var receiver = Receive("application/pkcs7-mime; smime-type=compressed-data", compressed.ToArray());
         Assert.Equal(CompressionFormats.cfZLIB, receiver.CompressionFormat);
+        Assert.Equal("application/EDIFACT", receiver.EDIType);
+        Assert.Equal(Path.Combine(m_incoming, "order.edi"), receiver.EDIFile);
         Assert.Equal(Edi, File.ReadAllText(receiver.EDIFile));
     }
 

@@ -23,6 +23,7 @@ public class ActiveDirectoryTests : IClassFixture<LdapServer>
                 "dn: uid=alice," + LdapServer.Base, "objectClass: inetOrgPerson", "uid: alice", "cn: Alice Smith", "sn: Smith", "mail: alice@example.com", "",
                 "dn: uid=a*b," + LdapServer.Base, "objectClass: inetOrgPerson", "uid: a*b", "cn: Star User", "sn: User", "mail: star@example.com", "",
                 "dn: uid=bob," + LdapServer.Base, "objectClass: inetOrgPerson", "uid: bob", "cn: Bob Jones", "sn: Jones", "mail: bob@example.com", "",
+                "dn: uid=carol," + LdapServer.Base, "objectClass: inetOrgPerson", "uid: carol", "cn: Carol White", "sn: White", "",
                 "dn: CN=SATUsers," + LdapServer.Base, "objectClass: groupOfNames", "cn: SATUsers", "member: uid=alice," + LdapServer.Base, "",
                 "dn: CN=Sales," + LdapServer.Base, "objectClass: groupOfNames", "cn: Sales", "member: uid=alice," + LdapServer.Base, "member: uid=bob," + LdapServer.Base, ""));
             ms_entriesAdded = true;
@@ -91,6 +92,14 @@ public class ActiveDirectoryTests : IClassFixture<LdapServer>
         Assert.Equal(2, groups.Count);
         Assert.Contains(groups, g => g.StartsWith("cn=SATUsers,"));
         Assert.Contains(groups, g => g.StartsWith("cn=Sales,"));
+    }
+
+    [Fact]
+    public void TreatsAnAbsentAttributeAsEmpty()
+    {
+        Assert.Equal("", LoadedUser().GetUserProperty("carol", "mail"));
+        Assert.False(LoadedUser().IsUserMemberOfGroup("carol", "Sales"));
+        Assert.Empty(LoadedUser().GetUserMemberOfGroup("carol"));
     }
 
     [Fact]

@@ -20,7 +20,7 @@ namespace CaldaVel.EFTAdhoc.ActiveDirectory
                 String SearchString = SearchFilter.Replace("%USER.LOGIN%", EscapeLdapFilterValue(sUsername));
                 SearchFilter = SearchString;
                 SearchResult searchresult = FindOne();
-                if (searchresult != null)
+                if (searchresult != null && searchresult.Properties[Property] != null)
                 {
                     for (Int32 i = 0; i < searchresult.Properties[Property].Count; i++)
                     {
