@@ -45,43 +45,35 @@ namespace nsoftware.IPWorksEDI
             if (string.IsNullOrEmpty(MessageId)) ParseRequest();
             if (string.IsNullOrEmpty(IncomingDir)) throw new IPWorksEDIException("IncomingDir is not set.");
             string contentType = Header("Content-Type");
-            byte[] body = m_request;
-            Dictionary<string, string> headers = m_headers;
+            var entity = new KeyValuePair<Dictionary<string, string>, byte[]>(m_headers, m_request);
             CompressionFormat = CompressionFormats.cfNone;
             if (contentType.IndexOf("compressed-data", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 CompressionFormat = CompressionFormats.cfZLIB;
                 using (var inflated = new MemoryStream())
-                using (var deflate = new DeflateStream(new MemoryStream(body, 2, body.Length - 2), CompressionMode.Decompress))
+                using (var deflate = new DeflateStream(new MemoryStream(m_request, 2, m_request.Length - 2), CompressionMode.Decompress))
                 {
                     deflate.CopyTo(inflated);
-                    body = inflated.ToArray();
+                    entity = Entity(AS2Text.Latin1.GetString(inflated.ToArray()));
                 }
-                string entity = AS2Text.Latin1.GetString(body);
-                int end = entity.IndexOf("\r\n\r\n");
-                headers = AS2Text.ParseFields(end < 0 ? "" : entity.Substring(0, end));
-                body = AS2Text.Latin1.GetBytes(end < 0 ? entity : entity.Substring(end + 4));
-                if (!headers.TryGetValue("Content-Type", out contentType)) contentType = "";
+                if (!entity.Key.TryGetValue("Content-Type", out contentType)) contentType = "";
             }
 
             var parts = new List<KeyValuePair<Dictionary<string, string>, byte[]>>();
             string boundary = AS2Text.Parameter(contentType, "boundary");
             if (contentType.StartsWith("multipart/", StringComparison.OrdinalIgnoreCase) && boundary != "")
             {
-                string[] pieces = AS2Text.Latin1.GetString(body).Split(new[] { "--" + boundary }, StringSplitOptions.None);
+                string[] pieces = AS2Text.Latin1.GetString(entity.Value).Split(new[] { "--" + boundary }, StringSplitOptions.None);
                 for (int i = 1; i < pieces.Length && !pieces[i].StartsWith("--"); i++)
                 {
                     string piece = pieces[i].StartsWith("\r\n") ? pieces[i].Substring(2) : pieces[i];
                     if (piece.EndsWith("\r\n")) piece = piece.Substring(0, piece.Length - 2);
-                    int split = piece.IndexOf("\r\n\r\n");
-                    parts.Add(new KeyValuePair<Dictionary<string, string>, byte[]>(
-                        AS2Text.ParseFields(split < 0 ? "" : piece.Substring(0, split)),
-                        AS2Text.Latin1.GetBytes(split < 0 ? piece : piece.Substring(split + 4))));
+                    parts.Add(Entity(piece));
                 }
             }
             else
             {
-                parts.Add(new KeyValuePair<Dictionary<string, string>, byte[]>(headers, body));
+                parts.Add(entity);
             }
             if (parts.Count == 0) throw new IPWorksEDIException("The request holds no EDI data.");
 
@@ -127,6 +119,15 @@ namespace nsoftware.IPWorksEDI
                 "Message-ID: <" + Guid.NewGuid().ToString("N") + "@" + Dns.GetHostName() + ">\r\n" +
                 "Content-Type: message/disposition-notification\r\n" + (headers ?? "");
             MDNReceipt = new MDNReceipt(mdnHeaders, Encoding.UTF8.GetBytes((text ?? "") + "\r\n\r\n" + fields));
+        }
+
+        /// <summary>A MIME entity's header fields and content: header lines, a blank line, then the content.</summary>
+        private static KeyValuePair<Dictionary<string, string>, byte[]> Entity(string text)
+        {
+            int split = text.IndexOf("\r\n\r\n");
+            return new KeyValuePair<Dictionary<string, string>, byte[]>(
+                AS2Text.ParseFields(split < 0 ? "" : text.Substring(0, split)),
+                AS2Text.Latin1.GetBytes(split < 0 ? text : text.Substring(split + 4)));
         }
 
         private string Header(string name)
