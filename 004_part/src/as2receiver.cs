@@ -176,7 +176,7 @@ public class AS2Receiver
             CompressionFormats result;
             lock (locker())
             {
-                result = m_receiver.CompressionFormat;
+                result = (CompressionFormats)m_receiver.CompressionFormat;
             }
             return result;
         }
@@ -286,7 +286,7 @@ public class AS2Receiver
         string result;
         lock (locker())
         {
-            result = (index >= 1 && index <= m_receiver.Attachments.Count) ? m_receiver.Attachments[index].FileName : "";
+            result = (index >= 1 && index <= m_receiver.Attachments.Count) ? m_receiver.Attachments[index - 1].FileName : "";
         }
         return result;
     }
@@ -297,7 +297,7 @@ public class AS2Receiver
         string result;
         lock (locker())
         {
-            result = (index >= 1 && index <= m_receiver.Attachments.Count) ? m_receiver.Attachments[index].ContentType : "";
+            result = (index >= 1 && index <= m_receiver.Attachments.Count) ? m_receiver.Attachments[index - 1].ContentType : "";
         }
         return result;
     }

@@ -89,7 +89,7 @@ public class AS2Sender
     {
         set
         {
-            lock (locker()) { m_sender.CompressionFormat = value; }
+            lock (locker()) { m_sender.CompressionFormat = (nsoftware.IPWorksEDI.CompressionFormats)value; }
         }
     }
 

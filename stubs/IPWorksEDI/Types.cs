@@ -9,6 +9,7 @@ using System.Text;
 namespace nsoftware.IPWorksEDI
 {
     public enum CertStoreTypes { cstPEMKeyBlob = 6 }
+    public enum CompressionFormats { cfNone = 0, cfZLIB = 1 }
 
     public class IPWorksEDIException : Exception
     {
@@ -43,12 +44,12 @@ namespace nsoftware.IPWorksEDI
         public string ContentType { get; set; }
     }
 
-    /// <summary>Attachments numbered from 1 to Count.</summary>
+    /// <summary>Attachments numbered from 0 to Count - 1.</summary>
     public class AttachmentList
     {
         private readonly List<Attachment> m_items = new List<Attachment>();
         public int Count { get { return m_items.Count; } }
-        public Attachment this[int index] { get { return m_items[index - 1]; } }
+        public Attachment this[int index] { get { return m_items[index]; } }
         internal void Add(Attachment item) { m_items.Add(item); }
     }
 

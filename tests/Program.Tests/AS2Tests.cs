@@ -41,7 +41,8 @@ public class AS2Tests
     public void ReceiverStoresTheEdiDataAndItsAttachmentsAndAnswersWithAnMdn()
     {
         string body = "--b\r\nContent-Type: application/edi-x12\r\n\r\n" + Edi + "\r\n" +
-                      "--b\r\nContent-Type: text/plain\r\nContent-Disposition: attachment; filename=\"note.txt\"\r\n\r\nnote\r\n--b--\r\n";
+                      "--b\r\nContent-Type: text/plain\r\nContent-Disposition: attachment; filename=\"note.txt\"\r\n\r\nnote\r\n" +
+                      "--b\r\nContent-Type: application/pdf\r\nContent-Disposition: attachment; filename=\"a.pdf\"\r\n\r\npdf\r\n--b--\r\n";
         var receiver = Receive("multipart/related; boundary=\"b\"", Encoding.ASCII.GetBytes(body));
 
         Assert.Equal("partnerA", receiver.AS2From);
@@ -52,11 +53,13 @@ public class AS2Tests
         Assert.Equal("application/edi-x12", receiver.EDIType);
         Assert.Equal(Path.Combine(m_incoming, "m1@partnerA"), receiver.EDIFile);
         Assert.Equal(Edi, File.ReadAllText(receiver.EDIFile));
-        Assert.Equal(1, receiver.AttachmentCount);
+        Assert.Equal(2, receiver.AttachmentCount);
         Assert.Equal("note", File.ReadAllText(receiver.Attachment(1)));
         Assert.Equal("text/plain", receiver.AttachmentType(1));
+        Assert.Equal("pdf", File.ReadAllText(receiver.Attachment(2)));
+        Assert.Equal("application/pdf", receiver.AttachmentType(2));
         Assert.Equal("", receiver.Attachment(0));
-        Assert.Equal("", receiver.AttachmentType(2));
+        Assert.Equal("", receiver.AttachmentType(3));
         Assert.Equal(CompressionFormats.cfNone, receiver.CompressionFormat);
         Assert.Equal(0, receiver.ScanResult);
         Assert.Equal("", receiver.MDNReceiptContent);
