@@ -614,7 +614,6 @@ public partial class _Default : System.Web.UI.Page
         if (!Page.IsPostBack)
         {
             LoadSettings(phGeneral);
-            LoadRequiredFields();
 
             btnSaveGeneral.Attributes.Add("onclick", "Page_ClientValidate();if(Page_IsValid){ShowModal();}");
             btnSaveAdvanced.Attributes.Add("onclick", "ShowModal();");
@@ -626,6 +625,7 @@ public partial class _Default : System.Web.UI.Page
             EmailBehavior.Attributes.Add("onchange", "EmailBehavior_OnChange(this, '#" + PasswordEmailOffset.ClientID + "', '#" + lblPasswordEmailOffset.ClientID + "', '#" + lblPasswordEmailOffset2.ClientID + "');");
             SetFromFieldWithEmail.Attributes.Add("onclick", "SetFromFieldWithEmail_OnClick(this, '#" + LockFromField.ClientID + "', '#" + Attributes.ClientID + "', '#" + SearchFilter.ClientID + "', '#" + SenderEmailDisplayAttribute.ClientID + "', '#" + Scope.ClientID + "', '#" + lblLockFromField.ClientID + "', '#" + lblAttributes.ClientID + "', '#" + lblSearchFilter.ClientID + "', '#" + lblSenderEmailDisplayAttribute.ClientID + "', '#" + lblScope.ClientID + "');");
         }
+        LoadRequiredFields();
 
         this.Form.SubmitDisabledControls = true;
     }

@@ -108,6 +108,7 @@ public class WebTests : IClassFixture<WebHost>
         Assert.Contains("data-validator=\"ctl00_cphCenter_rfvEFTSite\"", page.Html);
         Assert.Contains("The EFT site is required.", page.Html);
         Assert.Contains("src=\"assets/images/warning.gif\"", page.Html);
+        Assert.Contains("id=\"ctl00_cphCenter_rfvEFTSite\"", Tab("General").Html);
 
         string missing = m_web.Get("adhocadmin.aspx?nohelp=1").Html;
         Assert.Contains("The following keys do not have help entries:", missing);
