@@ -55,20 +55,20 @@ static class Program
         if (!Configuration.ValidateConfiguration(out errors))
         {
             errors.ForEach(e => Console.WriteLine("Configuration error: " + e));
-            return Finish(1);
+            return 1;
         }
         Registration.Initiate();
         if (Registration.IsVersionExpired())
         {
             Console.WriteLine("The trial version has expired: no transactions remain.");
-            return Finish(1);
+            return 1;
         }
 
         string to = args[0], from = args[1], subject = args[2], body = args[3];
         string[] files = args.Skip(5).ToArray();
         var status = EFTAdhoc.validate(to, from, "", "", subject, body, false, false, files);
         Console.WriteLine("Validation: " + status);
-        if (status != EFTAdhoc.EFTAdhocValidationStatus.Ok) return Finish(1);
+        if (status != EFTAdhoc.EFTAdhocValidationStatus.Ok) return 1;
 
         string user = EFTAdhoc.GenerateTemporaryAccount();
         string password = EFTAdhoc.GeneratePassword(user);
@@ -92,13 +92,6 @@ static class Program
         Console.WriteLine("EFT user: home {0}, expires {1}, e-mail {2}, full name {3}", account.HomeFolder, account.ExpirationDate, account.Email, account.FullName);
         Console.WriteLine("Files in the home folder: " + string.Join(", ", Directory.GetFiles(site.GetPhysicalPath(home)).Select(Path.GetFileName)));
         Console.WriteLine("ARM: {0}; notifications sent; trial transactions left: {1}", logged ? "recorded" : "not recorded", Registration.RemainingTransactions);
-        return Finish(0);
-    }
-
-    // The EFT connection pool keeps a health thread running: end the process explicitly.
-    static int Finish(int code)
-    {
-        Environment.Exit(code);
-        return code;
+        return 0;
     }
 }

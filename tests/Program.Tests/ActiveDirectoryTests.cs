@@ -77,6 +77,9 @@ public class ActiveDirectoryTests : IClassFixture<LdapServer>
         Assert.Equal("", LoadedUser().GetUserProperty("nobody", "mail"));
         Assert.Equal("", LoadedUser().GetUserProperty("", "mail"));
         Assert.Empty(LoadedUser().GetUserProperties("nobody", "mail"));
+        adUser same = LoadedUser();
+        Assert.Equal("alice@example.com", same.GetUserProperty("alice", "mail"));
+        Assert.Equal("bob@example.com", same.GetUserProperty("bob", "mail"));
     }
 
     [Fact]
@@ -85,6 +88,8 @@ public class ActiveDirectoryTests : IClassFixture<LdapServer>
         Assert.True(LoadedUser().IsUserMemberOfGroup("CORP\\alice", "SATUsers"));
         Assert.False(LoadedUser().IsUserMemberOfGroup("bob", "SATUsers"));
         Assert.False(LoadedUser().IsUserMemberOfGroup("nobody", "Sales"));
+        Assert.False(LoadedUser().IsUserMemberOfGroup("bob", "Sale"));
+        Assert.False(LoadedUser().IsUserMemberOfGroup("bob", "example"));
         Assert.True(new adUser().IsUserMemberOf("bob", new[] { "SATUsers", " Sales " }));
         Assert.False(new adUser().IsUserMemberOf("bob", new[] { "SATUsers" }));
         // slapd gives memberOf as cn=...,dc=... (Active Directory's CN= prefix is what the helper strips).

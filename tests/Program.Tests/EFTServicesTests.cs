@@ -101,6 +101,8 @@ public class EFTServicesTests
         m_site.ChangeUserPassword(user, "Changed-9");
         Assert.False(m_site.ValidatePassword(user, "Pass-1234"));
         Assert.True(m_site.ValidatePassword(user, "Changed-9"));
+        Assert.True(new Site(1).ValidatePassword(user, "Changed-9"));
+        Assert.False(new Site("NoSuchSite").ValidatePassword(user, "Changed-9"));
 
         string complex = m_site.CreateComplexPassword(user, "Default Settings");
         Assert.Matches("[A-Z]", complex);
@@ -231,7 +233,12 @@ public class EFTServicesTests
         user.Password = "Second-2";
         user.SaveGeneralSettings();
         Assert.True(m_site.ValidatePassword(name, "Second-2"));
+        var server = new SFTPCOMINTERFACELib.CIServerClass();
+        server.Connect("127.0.0.1", 1100, "admin", "admin");
+        user.SetForcePasswordChange(false);
+        Assert.False(server.Sites().Item(0).GetUserSettings(name).MustChangePassword);
         user.SetForcePasswordChange(true);
+        Assert.True(server.Sites().Item(0).GetUserSettings(name).MustChangePassword);
         user.SavePermissions(new PermissionSet { Folder = "/Usr/" + name, FileUpload = true });
         Assert.True(TestEnvironment.Permissions("/Usr/" + name).Single(p => p.Client == name).FileUpload);
 
@@ -289,6 +296,7 @@ public class EFTServicesTests
     {
         string name = TestEnvironment.Unique("level");
         var template = new UserTemplate("MySite", name) { Description = "SAT", HasHomeFolder = true, IsEnable = true, HomeFolder = "/" + name + "/", AllowChangePassword = true };
+        template.ConnectionsSettings.FTP = template.ConnectionsSettings.WTC = true;
         Assert.False(template.Exist());
         template.Save();
         template.SaveSecuritySettings();
@@ -298,6 +306,8 @@ public class EFTServicesTests
         Assert.Equal("SAT", loaded.Description);
         Assert.Equal("/" + name + "/", loaded.HomeFolder);
         Assert.True(loaded.IsEnable && loaded.HasHomeFolder && loaded.AllowChangePassword);
+        Assert.True(loaded.ConnectionsSettings.FTP && loaded.ConnectionsSettings.WTC);
+        Assert.False(loaded.ConnectionsSettings.HTTP || loaded.ConnectionsSettings.SFTP);
         Assert.Equal(ClientSettings.TypesValidationUserSetting.Valid, loaded.Status);
         loaded.HomeFolder = name;
         Assert.Equal(ClientSettings.TypesValidationUserSetting.HomeFolderInvalidFormat, loaded.Status);
@@ -329,6 +339,8 @@ public class EFTServicesTests
     private class PoolUser : Base
     {
         public Connection Open() { Connect(); return Connection; }
+        public Connection Open(string user, string password) { Connect(user, password); return Connection; }
+        public Connection Open(string host, int port, string user, string password) { Connect(host, port, user, password); return Connection; }
         public void Release() { Close(); }
     }
 
@@ -338,6 +350,7 @@ public class EFTServicesTests
         var pool = new PoolUser();
         Connection first = pool.Open();
         pool.Release();
+        Assert.True(((Thread)typeof(ConnectionManager).GetField("HealthThread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).IsBackground);
         Assert.Same(first, pool.Open());
         pool.Release();
 
@@ -357,5 +370,17 @@ public class EFTServicesTests
         other.AdminUsername = "admin";
         other.Port = 1101;
         Assert.ThrowsAny<Exception>(() => other.Open());
+        // A free pooled connection of the same login is not handed to a wrong password.
+        var pooled = new PoolUser();
+        pooled.Open();
+        pooled.Release();
+        other.Port = 1100;
+        other.AdminPassword = "wrong";
+        Assert.ThrowsAny<Exception>(() => other.Open());
+        // Credentials given to Connect are the ones used, not the configured ones.
+        Assert.ThrowsAny<Exception>(() => new PoolUser().Open("127.0.0.1", 1100, "intruder", "admin"));
+        Assert.ThrowsAny<Exception>(() => new PoolUser().Open("intruder", "admin"));
+        Connection given = new PoolUser().Open("admin", "admin");
+        given.Close();
     }
 }

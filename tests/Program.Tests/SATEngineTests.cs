@@ -57,7 +57,7 @@ public class SATEngineTests : IDisposable
         string user = EFTAdhoc.GenerateTemporaryAccount();
         password = EFTAdhoc.GeneratePassword(user);
         EFTAdhoc.createTemporaryUser(user, password);
-        EFTAdhoc.finalizeTemporaryUserInformation(user, "Bob", "desc", "", "", "bob@example.com", "", "", "", "", allowUploads);
+        EFTAdhoc.finalizeTemporaryUserInformation(user, "Bob", "desc", "", "", "bob@example.com", "c1", "c2", "c3", "", allowUploads);
         return user;
     }
 
@@ -74,11 +74,14 @@ public class SATEngineTests : IDisposable
         Assert.Equal(Status.Error_FromIsInvalid, EFTAdhoc.validate("bob@example.com", "alice", "", "", "s", "b", false, false, files));
         Assert.Equal(Status.Error_CcIsInvalid, EFTAdhoc.validate("bob@example.com", "alice@example.com", "carol", "", "s", "b", false, false, files));
         Assert.Equal(Status.Error_BccIsInvalid, EFTAdhoc.validate("bob@example.com", "alice@example.com", "", "dave@", "s", "b", false, false, files));
+        Assert.Equal(Status.Error_ToIsInvalid, EFTAdhoc.validate("bob@example.com; carol", "alice@example.com", "", "", "s", "b", false, false, files));
+        Assert.Equal(Status.Ok, EFTAdhoc.validate("bob@example.com; carol@example.com;", "alice@example.com", "", "", "s", "b", false, false, files));
 
         Configuration.Adhoc.EnableEmailFiltering = true;
         Configuration.Adhoc.WhiteListDestinationDomain = "*";
         Configuration.Adhoc.BlackListDestinationDomain = "blocked.com";
         Assert.Equal(Status.Error_ToContainsRestrictedDomains, EFTAdhoc.validate("bob@blocked.com", "alice@example.com", "", "", "s", "b", false, false, files));
+        Assert.Equal(Status.Error_ToContainsRestrictedDomains, EFTAdhoc.validate("bob@example.com,eve@blocked.com", "alice@example.com", "", "", "s", "b", false, false, files));
         Assert.Equal(Status.Error_CcContainsRestrictedDomains, EFTAdhoc.validate("bob@example.com", "alice@example.com", "c@blocked.com", "", "s", "b", false, false, files));
         Assert.Equal(Status.Error_BccContainsRestrictedDomains, EFTAdhoc.validate("bob@example.com", "alice@example.com", "", "d@blocked.com", "s", "b", false, false, files));
         Configuration.Adhoc.WhiteListDestinationDomain = "partner.com";
@@ -123,6 +126,7 @@ public class SATEngineTests : IDisposable
         User account = UserHelper.GetDetail("MySite", user);
         Assert.Equal(DateTime.Today.AddDays(Configuration.Adhoc.Expirydays).ToString("MM/dd/yyyy"), account.ExpirationDate);
         Assert.Equal("bob@example.com", account.Email);
+        Assert.Equal(new[] { "c1", "c2", "c3" }, new[] { account.CustomField1, account.CustomField2, account.CustomField3 });
         Assert.Equal("(STATE=1)Bob(URL=http://127.0.0.1/sat/)", account.FullName);
         Assert.Equal(before + 1, Registration.CurrentTransactions);
         var download = TestEnvironment.Permissions("/SAT/" + user).Single();
@@ -285,6 +289,21 @@ public class SATEngineTests : IDisposable
     }
 
     [Fact]
+    public void ADelayedPasswordMailThatFailsIsLogged()
+    {
+        Configuration.Adhoc.EmailBehavior = EmailBehaviorTypes.UsernameAndPasswordInSeperateEmailsToRecipient;
+        Configuration.Adhoc.PasswordEmailOffset = 1;
+        string password;
+        string user = FinalizedAccount(out password);
+        EFTAdhoc.sendEmailNotifications(user, password, "bob@example.com", "alice@example.com", "", "", "S", "B", false, false, new List<EFTFileInfo>());
+        m_smtp.Stop();
+        string log = Path.Combine(Configuration.Adhoc.LogPath, "SAT_" + DateTime.Now.Day + "_" + DateTime.Now.Month + "_" + DateTime.Now.Year + ".log");
+        Func<string> logged = () => { lock (typeof(GlobalFunction)) return File.ReadAllText(log); };
+        for (int i = 0; i < 100 && !logged().Contains("Failed to send the delayed Message"); i++) Thread.Sleep(100);
+        Assert.Contains("Failed to send the delayed Message", logged());
+    }
+
+    [Fact]
     public void ReportsAProblemFromTheErrorReportTemplate()
     {
         Configuration.MailContent.EmailTemplateFormat = EmailTemplateTypes.PlainText;
@@ -381,7 +400,9 @@ public class SATEngineTests : IDisposable
         Assert.True(Configuration.TryParsePermissionMask("x-X--------", out mask));
         Assert.Equal("10100000000", mask);
         Assert.False(Configuration.TryParsePermissionMask("x-X", out mask));
-        Assert.False(Configuration.TryParsePermissionMask("x-X-----1--", out mask));
+        Assert.True(Configuration.TryParsePermissionMask("x-X-----1-0", out mask));
+        Assert.Equal("10100000100", mask);
+        Assert.False(Configuration.TryParsePermissionMask("x-X-----2--", out mask));
     }
 
     [Fact]
@@ -428,6 +449,32 @@ public class SATEngineTests : IDisposable
         Assert.Equal("secret", GlobalFunction.Decode64(GlobalFunction.Encode64("secret")));
         string decoded;
         Assert.False(GlobalFunction.TryDecode64("abc", out decoded));
+        Assert.False(GlobalFunction.TryDecode64("ab!d", out decoded));
         Assert.Equal("Hi Bob, Bob", GlobalFunction.FillData("Hi %name%, %NAME%", new System.Collections.Hashtable { { @"\%NAME\%", "Bob" } }));
+        Assert.Equal("Pw a$0$$b", GlobalFunction.FillData("Pw %PASSWORD%", new System.Collections.Hashtable { { @"\%PASSWORD\%", "a$0$$b" } }));
+    }
+
+    [Fact]
+    public void PasswordsHoldEachCharacterClassMinimum()
+    {
+        for (int i = 0; i < 20; i++)
+            Assert.Matches("^(?=.*[A-Z])(?=.*[a-z])(?=.*[0-9])(?=.*[^A-Za-z0-9]).{4}$", GlobalFunction.rndPasswd(4, 1, 1, 1, 1, true));
+        Task<string> none = Task.Run(() => GlobalFunction.rndPasswd(8, 0, 0, 0, 0, true));
+        Assert.True(((IAsyncResult)none).AsyncWaitHandle.WaitOne(5000));
+        Assert.IsType<ArgumentException>(none.Exception.InnerException);
+    }
+
+    [Fact]
+    public void CacheTakesConcurrentRequests()
+    {
+        string prefix = TestEnvironment.Unique("k");
+        Parallel.For(0, 4000, i =>
+        {
+            Cache.Current.Add(prefix + i, new CacheItem(TimeSpan.FromMinutes(1), i));
+            Cache.Current[prefix + "x" + i] = new CacheItem(TimeSpan.Zero, i);
+            Assert.Null(Cache.Current[prefix + "x" + i]);
+        });
+        for (int i = 0; i < 4000; i++)
+            Assert.True(Cache.Current.Remove(prefix + i));
     }
 }

@@ -298,6 +298,7 @@ namespace CaldaVel.EFTServices
         string _Host;
         int _Port;
         string _AdminUsername;
+        string _AdminPassword;
 
         /// <summary>
         /// EFT Host info
@@ -324,6 +325,15 @@ namespace CaldaVel.EFTServices
         {
             get { return _AdminUsername; }
             set { _AdminUsername = value; }
+        }
+
+        /// <summary>
+        /// EFT Password (for remote administration purpose) info
+        /// </summary>
+        public string AdminPassword
+        {
+            get { return _AdminPassword; }
+            set { _AdminPassword = value; }
         }
 
     }

@@ -33,6 +33,7 @@ namespace CaldaVel.EFTServices
         {
             HealthThread.Priority = ThreadPriority.AboveNormal;
             HealthThread.Name = "ConnectionManagerHealth";
+            HealthThread.IsBackground = true;
             HealthThread.Start();
         }
 
@@ -40,7 +41,7 @@ namespace CaldaVel.EFTServices
         {
             while (true)
             {
-                if (Thread.CurrentThread.ThreadState == System.Threading.ThreadState.Running)
+                if ((Thread.CurrentThread.ThreadState & ~System.Threading.ThreadState.Background) == System.Threading.ThreadState.Running)
                 {
                     checkHealth();
                 }
@@ -192,6 +193,7 @@ namespace CaldaVel.EFTServices
 
                     HealthThread.Priority = ThreadPriority.AboveNormal;
                     HealthThread.Name = "ConnectionManagerHealth";
+                    HealthThread.IsBackground = true;
                     HealthThread.Start();
                 }
 
@@ -204,6 +206,7 @@ namespace CaldaVel.EFTServices
                     newConnection.connectioninfo.Host = Host;
                     newConnection.connectioninfo.Port = Port;
                     newConnection.connectioninfo.AdminUsername = AdminUsername;
+                    newConnection.connectioninfo.AdminPassword = AdminPassword;
 
                     // Connect to EFT Server
                     newConnection.IServer.Connect(Host, Port, AdminUsername, AdminPassword);
@@ -226,7 +229,7 @@ namespace CaldaVel.EFTServices
                 }
                 else
                 {
-                    // Match the Host, Port, and AdminUsername for reuse.
+                    // Match the Host, Port, AdminUsername and AdminPassword for reuse.
                     // It's no use to have many many connection objects into the same EFT server pool
 
                     // Match found?
@@ -238,11 +241,12 @@ namespace CaldaVel.EFTServices
                     FoundIndex = ConnectionPool.FindIndex(delegate(Connection connection)
                     {
                         // These are unused connections 
-                        // and has the same (Host, Port and AdminUsername)
+                        // and has the same (Host, Port, AdminUsername and AdminPassword)
                         if (!connection.IsConnectionUsed &&
                             connection.connectioninfo.Host == Host &&
                             connection.connectioninfo.Port == Port &&
-                            connection.connectioninfo.AdminUsername == AdminUsername)
+                            connection.connectioninfo.AdminUsername == AdminUsername &&
+                            connection.connectioninfo.AdminPassword == AdminPassword)
                         {
                             return true;
                         }
@@ -269,6 +273,7 @@ namespace CaldaVel.EFTServices
                         newConnection.connectioninfo.Host = Host;
                         newConnection.connectioninfo.Port = Port;
                         newConnection.connectioninfo.AdminUsername = AdminUsername;
+                        newConnection.connectioninfo.AdminPassword = AdminPassword;
 
                         // Connect to EFT Server
                         newConnection.IServer.Connect(Host, Port, AdminUsername, AdminPassword);

@@ -272,10 +272,10 @@ namespace CaldaVel.EFTServices
                     Connection.IServer.RefreshSettings();
                     if (!LoadInterface())
                     {
-                        validated = false;
+                        return false;
                     }
                 }
-                Connection.ISite = Connection.GetISite(Name);
+                if (!string.IsNullOrEmpty(Name)) Connection.ISite = Connection.GetISite(Name);
                 validated = Connection.ISite.ValidatePassword(username, Password);
             }
             finally

@@ -14,7 +14,7 @@ namespace CaldaVel.EFTServices{
         public bool IsHomeFolderRoot { get; set; }
         public bool HasHomeFolder { get; set; }
         public bool AllowChangePassword { get; set; }
-        TemplateConnectionsSettingsData ConnectionsSettings=new TemplateConnectionsSettingsData();
+        public TemplateConnectionsSettingsData ConnectionsSettings=new TemplateConnectionsSettingsData();
 
         #endregion
         #region Contructors

@@ -249,39 +249,44 @@ namespace CaldaVel.EFTAdhoc.Common
             nLastIndex = -1;
             int nIndex = -1;
 
+            if (intLMT == 0)
+            {
+                throw new ArgumentException("At least one character class needs a minimum count above 0.");
+            }
+
             while (rndstr.Length < intPassLength)
             {
                 nIndex = nLastIndex;
 
                 while (nIndex == nLastIndex)
                 {
-                    nIndex = (int)(NextSecureDouble(n) * intLMT) - 1;
+                    nIndex = (int)(NextSecureDouble(n) * intLMT);
                 }
 
                 nRestrictCount = 0;
 
                 //Upper
-                if ((nMinUpper > 0) || (nIndex < index_min))
+                if ((nMinUpper > 0) && (nIndex < index_min))
                 {
                     nRestrictCount = 1;
                     nMinUpper --;
                     } //Lower
-                else if ((nMinLower > 0) || (nIndex >= index_min || nIndex < intNMT))
+                else if ((nMinLower > 0) && (nIndex >= index_min && nIndex < intNMT))
                 {
                     nRestrictCount = 1;
                     nMinLower --;
                     } //Number
-                else if ((nMinNumber > 0) || (nIndex >= intNMT || nIndex < intWMT))
+                else if ((nMinNumber > 0) && (nIndex >= intNMT && nIndex < intWMT))
                 {
                     nRestrictCount = 1;
                     nMinNumber --;
                     } //Special
-                else if ((nMinSpecial > 0) || (nIndex >= intWMT))
+                else if ((nMinSpecial > 0) && (nIndex >= intWMT))
                 {
                     nRestrictCount = 1;
                     nMinSpecial --;
                     } //Add any missing number
-                else if (nMinUpper == 0 || nMinLower == 0 || nMinNumber == 0 || nMinSpecial == 0)
+                else if (nMinUpper == 0 && nMinLower == 0 && nMinNumber == 0 && nMinSpecial == 0)
                 {
                     nRestrictCount = 1;
                 }
@@ -289,7 +294,7 @@ namespace CaldaVel.EFTAdhoc.Common
                 //Add the character to the random string
                 if (nRestrictCount == 1)
                 {
-                    char vchar = allow_chars[nIndex + 1];
+                    char vchar = allow_chars[nIndex];
                     rndstr = rndstr + vchar;
                     nLastIndex = nIndex;
                 }
@@ -328,9 +333,17 @@ namespace CaldaVel.EFTAdhoc.Common
         {
             if (s.Length % 4 == 0)
             {
-                byte[] b = Convert.FromBase64String(s);
-                result = System.Text.Encoding.ASCII.GetString(b);
-                return true;
+                try
+                {
+                    byte[] b = Convert.FromBase64String(s);
+                    result = System.Text.Encoding.ASCII.GetString(b);
+                    return true;
+                }
+                catch (FormatException)
+                {
+                    result = "";
+                    return false;
+                }
             }
             else
             {
@@ -389,7 +402,7 @@ namespace CaldaVel.EFTAdhoc.Common
             {
                 string KeyString = KeyTableEnumerator.Key.ToString();
                 Regex myRegex = new Regex(KeyString, options);
-                sReplace = myRegex.Replace(sReplace, KeyTableEnumerator.Value.ToString());
+                sReplace = myRegex.Replace(sReplace, KeyTableEnumerator.Value.ToString().Replace("$", "$$"));
             }
             return sReplace;
         }

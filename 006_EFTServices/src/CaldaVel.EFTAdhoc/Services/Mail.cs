@@ -249,7 +249,14 @@ namespace CaldaVel.EFTAdhoc.Services
         {
             string[] v = (string[])arg;
             System.Threading.Thread.Sleep(Configuration.Adhoc.PasswordEmailOffset * 1000);
-            SendMessage(v[0], v[1], v[2], v[3], v[4], v[5],bool.Parse(v[6]),bool.Parse(v[7]));
+            try
+            {
+                SendMessage(v[0], v[1], v[2], v[3], v[4], v[5],bool.Parse(v[6]),bool.Parse(v[7]));
+            }
+            catch (Exception ex)
+            {
+                GlobalFunction.Log(string.Format("   Failed to send the delayed Message, Error: {0}", ex.Message), LogLevelTypes.Error);
+            }
         
         }
         /// <summary>Sends an email with custom sender and receiver.</summary>

@@ -66,7 +66,7 @@ namespace CaldaVel.EFTServices
                         Description = Connection.IUserSetting.GetDescription();
                         Object objExpirationDate = new Object();
                         Expire.SetValue(Connection.IUserSetting.GetExpirationDate(out objExpirationDate), objExpirationDate != null);
-                        _ExpirationDate = (DateTime)objExpirationDate;
+                        _ExpirationDate = Convert.ToDateTime(objExpirationDate);
                         FullName = Connection.IUserSetting.FullName;
                         Email = Connection.IUserSetting.Email;
                         CustomField1 = Connection.IUserSetting.Custom1;
@@ -311,7 +311,7 @@ namespace CaldaVel.EFTServices
             {
                 if (LoadInterface())
                 {
-                    Connection.IUserSetting.ForcePasswordChange();
+                    if (value) Connection.IUserSetting.ForcePasswordChange();
                 }
                 else
                 {

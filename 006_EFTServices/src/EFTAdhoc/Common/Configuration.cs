@@ -237,6 +237,8 @@ namespace CaldaVel.EFTAdhoc.Common
                     case 'x':
                     case 'X':
                     case '-':
+                    case '0':
+                    case '1':
                         continue;
                     default:
                         return false;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 
 namespace CaldaVel.EFTAdhoc.Services
 {
@@ -18,6 +19,7 @@ namespace CaldaVel.EFTAdhoc.Services
 
         private Cache() { }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Add(string key, CacheItem value)
         {
             if (!cacheItems.ContainsKey(key))
@@ -28,6 +30,7 @@ namespace CaldaVel.EFTAdhoc.Services
 
         public CacheItem this[string key]
         {
+            [MethodImpl(MethodImplOptions.Synchronized)]
             get
             {
                 if (cacheItems.ContainsKey(key))
@@ -48,12 +51,14 @@ namespace CaldaVel.EFTAdhoc.Services
                     return null;
                 }
             }
+            [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
                 cacheItems[key] = value;
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool Remove(string key)
         {
             return cacheItems.Remove(key);

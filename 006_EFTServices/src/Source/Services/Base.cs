@@ -128,6 +128,10 @@ namespace CaldaVel.EFTServices
 
         protected void Connect(String username, String password)
         {
+            // keep the configured server, with these credentials
+            Host = Host;
+            Port = Port;
+            useConfigurationFile = false;
             AdminImpersonate = true;
             AdminUsername = username;
             AdminPassword = password;
@@ -136,6 +140,7 @@ namespace CaldaVel.EFTServices
 
         protected void Connect(String host, Int32 port, String username, String password)
         {
+            useConfigurationFile = false;
             AdminImpersonate = true;
             Host = host;
             Port = port;

@@ -18,8 +18,17 @@ namespace CaldaVel.EFTAdhoc.ActiveDirectory
             {
                 String sUsername = RemoveDomainFromUsername(UserIdentity.Name);
                 String SearchString = SearchFilter.Replace("%USER.LOGIN%", EscapeLdapFilterValue(sUsername));
+                String SearchTemplate = SearchFilter;
                 SearchFilter = SearchString;
-                SearchResult searchresult = FindOne();
+                SearchResult searchresult;
+                try
+                {
+                    searchresult = FindOne();
+                }
+                finally
+                {
+                    SearchFilter = SearchTemplate;
+                }
                 if (searchresult != null && searchresult.Properties[Property] != null)
                 {
                     for (Int32 i = 0; i < searchresult.Properties[Property].Count; i++)
@@ -79,7 +88,7 @@ namespace CaldaVel.EFTAdhoc.ActiveDirectory
             {
                 foreach (string sGroup in lGroupList)
                 {
-                    if (sGroup.Contains(groupName))
+                    if (sGroup == groupName || sGroup.Split(',')[0].Substring(sGroup.IndexOf('=') + 1) == groupName)
                     {
                         return true;
                     }

@@ -790,12 +790,12 @@ namespace CaldaVel.EFTAdhoc.Services
                         objUser.FullName = GlobalFunction.InsertValueToFullName(objUser.FullName, "(STATE=", "1") + FullName + "(URL=" + MailContent.URLPattern + ")";
                         objUser.Description = Description;
                         objUser.Phone = Phone;
-                        objUser.Phone = Fax;
-                        objUser.Phone = Email;
-                        objUser.Phone = Custom1;
-                        objUser.Phone = Custom2;
-                        objUser.Phone = Custom3;
-                        objUser.Phone = Comments;
+                        objUser.Fax = Fax;
+                        objUser.Email = Email;
+                        objUser.CustomField1 = Custom1;
+                        objUser.CustomField2 = Custom2;
+                        objUser.CustomField3 = Custom3;
+                        objUser.Comments = Comments;
 
                         GlobalFunction.Log(String.Format("      Successfully set Email for user '{0}' on site '{1}'.", username, Adhoc.SiteName), LogLevelTypes.Info);
                     }
@@ -971,7 +971,7 @@ namespace CaldaVel.EFTAdhoc.Services
         {
             if (!String.IsNullOrEmpty(email))
             {
-                string[] arrayRecipients = email.Trim().Split(',', ';');
+                string[] arrayRecipients = email.Trim().Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (string emailAddress in arrayRecipients)
                 {
 
@@ -981,7 +981,7 @@ namespace CaldaVel.EFTAdhoc.Services
                     {
                         if (isValidDestinationDomain(emailAddress))
                         {
-                            return true;
+                            continue;
                         }
                         else
                         {
@@ -1005,12 +1005,12 @@ namespace CaldaVel.EFTAdhoc.Services
         {
             if (!String.IsNullOrEmpty(email))
             {
-                string[] arrayRecipients = email.Trim().Split(',', ';');
+                string[] arrayRecipients = email.Trim().Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (string emailAddress in arrayRecipients)
                 {
                     if (GlobalFunction.IsEmail(emailAddress))
                     {
-                        return true;
+                        continue;
                     }
                     else
                     {
@@ -1227,9 +1227,10 @@ namespace CaldaVel.EFTAdhoc.Services
         {
             List<EFTUSERINFO> colUsers = new List<EFTUSERINFO>();
 
-            if (Cache.Current["EFTUsers"] != null)
+            CacheItem cachedUsers = Cache.Current["EFTUsers"];
+            if (cachedUsers != null)
             {
-                colUsers = (List<EFTUSERINFO>)Cache.Current["EFTUsers"].GetData();
+                colUsers = (List<EFTUSERINFO>)cachedUsers.GetData();
 
             }
             else
