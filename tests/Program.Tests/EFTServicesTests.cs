@@ -233,12 +233,10 @@ public class EFTServicesTests
         user.Password = "Second-2";
         user.SaveGeneralSettings();
         Assert.True(m_site.ValidatePassword(name, "Second-2"));
-        var server = new SFTPCOMINTERFACELib.CIServerClass();
-        server.Connect("127.0.0.1", 1100, "admin", "admin");
         user.SetForcePasswordChange(false);
-        Assert.False(server.Sites().Item(0).GetUserSettings(name).MustChangePassword);
+        Assert.False(TestEnvironment.StandInSite().GetUserSettings(name).MustChangePassword);
         user.SetForcePasswordChange(true);
-        Assert.True(server.Sites().Item(0).GetUserSettings(name).MustChangePassword);
+        Assert.True(TestEnvironment.StandInSite().GetUserSettings(name).MustChangePassword);
         user.SavePermissions(new PermissionSet { Folder = "/Usr/" + name, FileUpload = true });
         Assert.True(TestEnvironment.Permissions("/Usr/" + name).Single(p => p.Client == name).FileUpload);
 

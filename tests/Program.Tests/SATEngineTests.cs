@@ -275,7 +275,7 @@ public class SATEngineTests : IDisposable
     }
 
     [Fact]
-    public void SendsTheDelayedPasswordMailWhileAnotherThreadLogs()
+    public void SendsTheDelayedPasswordMailWhileAnotherThreadLogsAndLogsOneThatFails()
     {
         Configuration.Adhoc.EmailBehavior = EmailBehaviorTypes.UsernameAndPasswordInSeperateEmailsToRecipient;
         Configuration.Adhoc.PasswordEmailOffset = 1;
@@ -286,15 +286,9 @@ public class SATEngineTests : IDisposable
         for (DateTime until = DateTime.Now.AddSeconds(10); m_smtp.ReceivedEmailCount < 2 && DateTime.Now < until; )
             GlobalFunction.Log("busy", LogLevelTypes.Verbose);
         Assert.Contains(WaitForMail(2), m => Body(m).Contains("Password: " + password));
-    }
 
-    [Fact]
-    public void ADelayedPasswordMailThatFailsIsLogged()
-    {
-        Configuration.Adhoc.EmailBehavior = EmailBehaviorTypes.UsernameAndPasswordInSeperateEmailsToRecipient;
-        Configuration.Adhoc.PasswordEmailOffset = 1;
-        string password;
-        string user = FinalizedAccount(out password);
+        // A delayed mail that can't be sent is logged, and the process goes on.
+        user = FinalizedAccount(out password);
         EFTAdhoc.sendEmailNotifications(user, password, "bob@example.com", "alice@example.com", "", "", "S", "B", false, false, new List<EFTFileInfo>());
         m_smtp.Stop();
         string log = Path.Combine(Configuration.Adhoc.LogPath, "SAT_" + DateTime.Now.Day + "_" + DateTime.Now.Month + "_" + DateTime.Now.Year + ".log");

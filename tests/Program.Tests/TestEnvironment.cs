@@ -75,12 +75,18 @@ public static class TestEnvironment
         Assert.True(Configuration.ValidateConfiguration(out errors), string.Join("; ", errors));
     }
 
-    /// <summary>The permissions the stand-in holds for a folder of the site.</summary>
-    public static List<SFTPCOMINTERFACELib.Permission> Permissions(string folder)
+    /// <summary>The stand-in's site, read directly.</summary>
+    public static SFTPCOMINTERFACELib.CISite StandInSite()
     {
         var server = new SFTPCOMINTERFACELib.CIServerClass();
         server.Connect("127.0.0.1", 1100, "admin", "admin");
-        return server.Sites().Item(0).Permissions.Where(p => p.Folder == folder).ToList();
+        return server.Sites().Item(0);
+    }
+
+    /// <summary>The permissions the stand-in holds for a folder of the site.</summary>
+    public static List<SFTPCOMINTERFACELib.Permission> Permissions(string folder)
+    {
+        return StandInSite().Permissions.Where(p => p.Folder == folder).ToList();
     }
 
     /// <summary>Runs the static set-up once; call it first in each test class.</summary>
