@@ -75,9 +75,9 @@ namespace CaldaVel.EFTServices
                         Object value;
 
                         SFTPCOMINTERFACELib.ICIClientSettings test = Connection.IUserSetting as SFTPCOMINTERFACELib.ICIClientSettings;
-                        bool inherited = test.GetEnableAccount(out value);
-                        bool enabled = (bool)value;
-                        Enable.SetValue(inherited, enabled);
+                        bool enabled = test.GetEnableAccount(out value);
+                        bool inherited = (bool)value;
+                        Enable.SetValue(enabled, inherited);
 
                             
                         IsHomeFolderRoot.SetValue(Connection.IUserSetting.GetHomeDirIsRoot(out value), (bool)value);
