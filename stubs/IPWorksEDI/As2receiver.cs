@@ -1,4 +1,4 @@
-// Stand-in for nsoftware IPWorks EDI's As2receiver (not served by NuGet), with the members 004_part calls.
+// Stand-in for nsoftware IPWorks EDI's As2receiver (not served by NuGet), with the members the AS2 classes call.
 // Plain AS2 without S/MIME: certificates are kept, never applied. Headers come from the request; the EDI
 // content and any further multipart parts are written to IncomingDir under the file name the message gives,
 // else its Message-ID. A zlib compressed-data body is inflated and read as the MIME entity it holds (its own

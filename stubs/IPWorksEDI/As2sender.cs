@@ -1,4 +1,4 @@
-// Stand-in for nsoftware IPWorks EDI's As2sender (not served by NuGet), with the members 004_part calls.
+// Stand-in for nsoftware IPWorks EDI's As2sender (not served by NuGet), with the members the AS2 classes call.
 // Plain AS2 without S/MIME: certificates and proxy are kept, never applied, and nothing is posted.
 // VerifyReceipt checks the receipt's disposition and its MIC against the EDI file's own.
 using System;

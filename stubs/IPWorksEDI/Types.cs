@@ -1,4 +1,4 @@
-// Stand-in for the parts of nsoftware IPWorks EDI (not served by NuGet) that 004_part calls.
+// Stand-in for the parts of nsoftware IPWorks EDI (not served by NuGet) that the AS2 classes call.
 // Plain AS2 without S/MIME: certificates are kept, never applied; nothing is signed or encrypted.
 // The MIC is base64 SHA-1 of the EDI content followed by ", sha1"; the MDN is plain text.
 using System;

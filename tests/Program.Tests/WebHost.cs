@@ -10,7 +10,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 
 /// <summary>
-/// The web application run the way its README starts it (007_EFTWebmail/host/start.sh: nginx in front of
+/// The web application run the way its README starts it (EFTWebmail/host/start.sh: nginx in front of
 /// fastcgi-mono-server4 on 127.0.0.1) over a copy of the web root, so that saving settings leaves the
 /// repository's web.config alone. The EFT Server stand-in is the tests' definition; SMTP is the tests' own.
 /// </summary>
@@ -24,7 +24,7 @@ public class WebHost : IDisposable
     public WebHost()
     {
         TestEnvironment.Use();
-        string source = Path.Combine(TestEnvironment.RepositoryRoot, "007_EFTWebmail", "src", "EFTWebmail");
+        string source = Path.Combine(TestEnvironment.RepositoryRoot, "EFTWebmail", "src", "EFTWebmail");
         foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
         {
             string relative = file.Substring(source.Length + 1);
@@ -37,7 +37,7 @@ public class WebHost : IDisposable
         SetSetting("LogPath", Path.Combine(Root, "log"));
         SetSetting("LogLevel", "4");
 
-        var start = new ProcessStartInfo("bash", "\"" + Path.Combine(TestEnvironment.RepositoryRoot, "007_EFTWebmail", "host", "start.sh") + "\" \"" + Root + "\" " + Port)
+        var start = new ProcessStartInfo("bash", "\"" + Path.Combine(TestEnvironment.RepositoryRoot, "EFTWebmail", "host", "start.sh") + "\" \"" + Root + "\" " + Port)
         {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
         };

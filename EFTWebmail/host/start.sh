@@ -2,17 +2,17 @@
 # Starts the SAT web application on 127.0.0.1: nginx in front of fastcgi-mono-server4, the EFT Server stand-in
 # (EFT_SERVER_DEFINITION, by default stubs/SFTPCOMINTERFACELib/eftserver.xml) and, unless SMTP_EXTERNAL is set,
 # an SMTP server on the port that web.config names. Stops them all on Ctrl-C or TERM.
-# Usage: 007_EFTWebmail/host/start.sh [web root] [http port]
+# Usage: EFTWebmail/host/start.sh [web root] [http port]
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 repo=$(cd "$here/../.." && pwd)
-root=$(cd "${1:-$repo/007_EFTWebmail/src/EFTWebmail}" && pwd)
+root=$(cd "${1:-$repo/EFTWebmail/src/EFTWebmail}" && pwd)
 port=${2:-8080}
 fastcgi=$((port + 1))
 run=$repo/run/host-$port
 mkdir -p "$run/tmp"
 export EFT_SERVER_DEFINITION=${EFT_SERVER_DEFINITION:-$repo/stubs/SFTPCOMINTERFACELib/eftserver.xml}
-[ -f "$root/bin/EFTWebmail.dll" ] || dotnet build "$repo/007_EFTWebmail/src/EFTWebmail" -nologo -v q
+[ -f "$root/bin/EFTWebmail.dll" ] || dotnet build "$repo/EFTWebmail/src/EFTWebmail" -nologo -v q
 cd "$run"
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
