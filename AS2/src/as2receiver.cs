@@ -18,11 +18,11 @@ public class AS2Receiver
         try
         {
             RegistryKey hkLocalMachine = Registry.LocalMachine;
-            RegistryKey hkLicense = hkLocalMachine.OpenSubKey(@"SOFTWARE\CaldaVel Inc.\EFT Server 5.0\AS2");
-            string p = hkLicense.GetValue("LogDirectory").ToString();
+            RegistryKey hkAS2 = hkLocalMachine.OpenSubKey(@"SOFTWARE\CaldaVel Inc.\EFT Server 5.0\AS2");
+            string logDirectory = hkAS2.GetValue("LogDirectory").ToString();
             lock (locker())
             {
-                m_receiver.LogDirectory = p;
+                m_receiver.LogDirectory = logDirectory;
             }
         }
         catch(Exception)
