@@ -198,7 +198,7 @@ namespace CaldaVel.EFTAdhoc.Common
         public static string rndPasswd(int intPassLength, int nMinUpper, int nMinLower, int nMinNumber, int nMinSpecial, bool bIsPassword)
         {
             string allowedLTRs = null, allowedLwr = null, allowedNums = null, allowedSpl = null, allow_chars = null, rndstr = "";
-            int intLMT = 0, intNMT = 0, intWMT = 0, index_min = 0, index_max = 0, index_max_count = 0, lTotal = 0;
+            int nAllowedCount = 0, nLowerEnd = 0, nNumberEnd = 0, nUpperCount = 0, nLowerCount = 0, nNumberCount = 0;
             int nRestrictCount = 0, nLastIndex = 0;
 
             allowedLTRs = "ABCDEFGHIJKLMNOPQRSTUVWXYZ";
@@ -215,41 +215,41 @@ namespace CaldaVel.EFTAdhoc.Common
             if (nMinUpper > 0)
             {
                 allow_chars = allow_chars + allowedLTRs;
-                index_min = allowedLTRs.Length;
+                nUpperCount = allowedLTRs.Length;
             }
             else
-                index_min = 0; //Reset
+                nUpperCount = 0; //Reset
 
             if (nMinLower > 0)
             {
                 allow_chars = allow_chars + allowedLwr;
-                index_max = allowedLwr.Length;
+                nLowerCount = allowedLwr.Length;
             }
             else
-                index_max = 0; //Reset
+                nLowerCount = 0; //Reset
 
             if (nMinNumber > 0)
             {
                 allow_chars = allow_chars + allowedNums;
-                index_max_count = allowedNums.Length;
+                nNumberCount = allowedNums.Length;
             }
             else
-                index_max_count = 0; //Reset
+                nNumberCount = 0; //Reset
 
             if (nMinSpecial > 0)
             {
                 allow_chars = allow_chars + allowedSpl;
             }
 
-            intLMT = allow_chars.Length;
-            intNMT = index_min + index_max;
-            intWMT = intNMT + index_max_count;
+            nAllowedCount = allow_chars.Length;
+            nLowerEnd = nUpperCount + nLowerCount;
+            nNumberEnd = nLowerEnd + nNumberCount;
 
             RandomNumberGenerator n = RandomNumberGenerator.Create();
             nLastIndex = -1;
             int nIndex = -1;
 
-            if (intLMT == 0)
+            if (nAllowedCount == 0)
             {
                 throw new ArgumentException("At least one character class needs a minimum count above 0.");
             }
@@ -260,28 +260,28 @@ namespace CaldaVel.EFTAdhoc.Common
 
                 while (nIndex == nLastIndex)
                 {
-                    nIndex = (int)(NextSecureDouble(n) * intLMT);
+                    nIndex = (int)(NextSecureDouble(n) * nAllowedCount);
                 }
 
                 nRestrictCount = 0;
 
                 //Upper
-                if ((nMinUpper > 0) && (nIndex < index_min))
+                if ((nMinUpper > 0) && (nIndex < nUpperCount))
                 {
                     nRestrictCount = 1;
                     nMinUpper --;
                     } //Lower
-                else if ((nMinLower > 0) && (nIndex >= index_min && nIndex < intNMT))
+                else if ((nMinLower > 0) && (nIndex >= nUpperCount && nIndex < nLowerEnd))
                 {
                     nRestrictCount = 1;
                     nMinLower --;
                     } //Number
-                else if ((nMinNumber > 0) && (nIndex >= intNMT && nIndex < intWMT))
+                else if ((nMinNumber > 0) && (nIndex >= nLowerEnd && nIndex < nNumberEnd))
                 {
                     nRestrictCount = 1;
                     nMinNumber --;
                     } //Special
-                else if ((nMinSpecial > 0) && (nIndex >= intWMT))
+                else if ((nMinSpecial > 0) && (nIndex >= nNumberEnd))
                 {
                     nRestrictCount = 1;
                     nMinSpecial --;
