@@ -74,8 +74,7 @@ namespace CaldaVel.EFTServices
                         CustomField3 = Connection.IUserSetting.Custom3;
                         Object value;
 
-                        SFTPCOMINTERFACELib.ICIClientSettings test = Connection.IUserSetting as SFTPCOMINTERFACELib.ICIClientSettings;
-                        bool enabled = test.GetEnableAccount(out value);
+                        bool enabled = Connection.IUserSetting.GetEnableAccount(out value);
                         bool inherited = (bool)value;
                         Enable.SetValue(enabled, inherited);
 
@@ -169,30 +168,30 @@ namespace CaldaVel.EFTServices
                             Connection.ISite.ChangeUserPassword(UserName, _Password, (int)_PasswordType);
                         }
                     }
-                    Object didan;
+                    Object objExpirationDate;
                     if (CanExpire == false)
                     {
                         if (ExpirationDate == "" || ExpirationDate == null)
                         {
-                            didan = DateTime.MinValue;
+                            objExpirationDate = DateTime.MinValue;
                         }
                         else
                         {
-                            didan = Convert.ToDateTime(ExpirationDate);
+                            objExpirationDate = Convert.ToDateTime(ExpirationDate);
                         }
                     }
                     else
                     {
                         if (ExpirationDate == "" || ExpirationDate == null)
                         {
-                            didan = System.DateTime.Today;
+                            objExpirationDate = System.DateTime.Today;
                         }
                         else
                         {
-                            didan = Convert.ToDateTime(ExpirationDate);
+                            objExpirationDate = Convert.ToDateTime(ExpirationDate);
                         }
                     }
-                    Connection.IUserSetting.SetExpirationDate(ref didan, CanExpire);
+                    Connection.IUserSetting.SetExpirationDate(ref objExpirationDate, CanExpire);
                     if (Email != null) Connection.IUserSetting.Email = Email;
                     if (String.IsNullOrEmpty(CustomField1) == false)
                         Connection.IUserSetting.Custom1 = CustomField1;
