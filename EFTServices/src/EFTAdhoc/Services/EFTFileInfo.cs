@@ -46,15 +46,15 @@ namespace CaldaVel.EFTAdhoc.Services
             // e.g. sample.txt?251001?1353105518547
 
             // Convert to Local Time
-            long binmilis = 0;
+            long fileSize = 0;
             DateTime returndate  = new DateTime();
 
             if (inputString.Contains("?"))
             {
                 // Size
-                if (!long.TryParse(inputString.Split('?')[1], out binmilis))
+                if (!long.TryParse(inputString.Split('?')[1], out fileSize))
                 {
-                    binmilis = -1;
+                    fileSize = -1;
                 }
 
                 // Generate lastModifiedTime
@@ -66,7 +66,7 @@ namespace CaldaVel.EFTAdhoc.Services
                 }
 
                 this.Filename = inputString.Split('?')[0];
-                this.Size = binmilis;
+                this.Size = fileSize;
                 this.LastModify = returndate.ToLocalTime();
 
             }
