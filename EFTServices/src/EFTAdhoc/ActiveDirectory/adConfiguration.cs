@@ -98,7 +98,7 @@ namespace CaldaVel.EFTAdhoc.ActiveDirectory
             m_sAttributes = ActiveDirectoryExtensions.QuerySetting.Attributes;
             GlobalFunction.Log("    m_sAttributes = [" + m_sAttributes + "]", LogLevelTypes.Info);
 
-            m_sScope = (SearchScope)Enum.Parse(typeof(SearchScope), ActiveDirectoryExtensions.QuerySetting.Scope); ;
+            m_sScope = (SearchScope)Enum.Parse(typeof(SearchScope), ActiveDirectoryExtensions.QuerySetting.Scope);
             GlobalFunction.Log("    m_sScope = [" + m_sScope + "]", LogLevelTypes.Info);
 
             m_sAuthenticationMethod = (AuthenticationTypes)Enum.Parse(typeof(AuthenticationTypes), ActiveDirectoryExtensions.ConnectionSetting.AuthenticationMethod);
@@ -107,7 +107,7 @@ namespace CaldaVel.EFTAdhoc.ActiveDirectory
             m_sDomainAdminUser = ActiveDirectoryExtensions.ConnectionSetting.DomainAdminUser;
             GlobalFunction.Log("    m_sDomainAdminUser = [" + m_sDomainAdminUser + "]", LogLevelTypes.Verbose);
 
-            m_sScope = (SearchScope)Enum.Parse(typeof(SearchScope), ActiveDirectoryExtensions.QuerySetting.Scope); ;
+            m_sScope = (SearchScope)Enum.Parse(typeof(SearchScope), ActiveDirectoryExtensions.QuerySetting.Scope);
             GlobalFunction.Log("    m_sScope = [" + m_sScope + "]", LogLevelTypes.Info);
 
             m_sAuthenticationMethod = (AuthenticationTypes)Enum.Parse(typeof(AuthenticationTypes), ActiveDirectoryExtensions.ConnectionSetting.AuthenticationMethod);
@@ -150,9 +150,7 @@ namespace CaldaVel.EFTAdhoc.ActiveDirectory
               {
                   if (m_DomainName == mp.Name)
                   {
-                      MembershipProvider pr;
-                      pr = mp;
-                     pr.ValidateUser(m_sDomainAdminUser, m_sDomainAdminPass);
+                      mp.ValidateUser(m_sDomainAdminUser, m_sDomainAdminPass);
                   }
               }
               

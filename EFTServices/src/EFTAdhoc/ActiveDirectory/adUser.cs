@@ -42,20 +42,17 @@ namespace CaldaVel.EFTAdhoc.ActiveDirectory
 
         public List<string> GetUserProperties(String loginName, string Property)
         {
-            GenericIdentity UserIdentity = new GenericIdentity(loginName);
-            IIdentity Identity = (IIdentity)UserIdentity;
-            return GetUserProperties(Identity, Property);
+            return GetUserProperties(new GenericIdentity(loginName), Property);
         }
 
         public string GetUserProperty(IIdentity UserIdentity, string Property)
         {
             if (UserIdentity.Name != "")
             {
-                String sUsername = RemoveDomainFromUsername(UserIdentity.Name);
                 List<String> lProperties = GetUserProperties(UserIdentity, Property);
                 if (lProperties.Count > 0)
                 {
-                    return lProperties[0].ToString();
+                    return lProperties[0];
                 }
                 return "";
             }
@@ -64,9 +61,7 @@ namespace CaldaVel.EFTAdhoc.ActiveDirectory
 
         public string GetUserProperty(String loginName, String Property)
         {
-            GenericIdentity UserIdentity = new GenericIdentity(loginName);
-            IIdentity Identity = (IIdentity)UserIdentity;
-            return GetUserProperty(Identity, Property);
+            return GetUserProperty(new GenericIdentity(loginName), Property);
         }
         
         public  Boolean IsUserMemberOfGroup(String strLoggedInUser, String groupName)
