@@ -295,7 +295,7 @@ namespace CaldaVel.EFTAdhoc.Services
                             }
                             else
                             {
-                                objMail.SendMessageAsync(From, To, Cc, Bcc, Subject, strBody.ToString(), SendMeCopy, false);
+                                objMail.SendMessageAsync(From, To, Cc, Bcc, Subject, strBody, SendMeCopy, false);
                             }
 
                             break;
@@ -311,7 +311,7 @@ namespace CaldaVel.EFTAdhoc.Services
                             }
                             else
                             {
-                                objMail.SendMessageAsync(Adhoc.SystemEmail, From, Cc, Bcc, Subject, strBody.ToString(), SendMeCopy, false);
+                                objMail.SendMessageAsync(Adhoc.SystemEmail, From, Cc, Bcc, Subject, strBody, SendMeCopy, false);
                             }
                             break;
 
@@ -326,7 +326,7 @@ namespace CaldaVel.EFTAdhoc.Services
                             }
                             else
                             {
-                                objMail.SendMessageAsync(Adhoc.SystemEmail, From, Cc, Bcc, Subject, strBody.ToString(), SendMeCopy, false);
+                                objMail.SendMessageAsync(Adhoc.SystemEmail, From, Cc, Bcc, Subject, strBody, SendMeCopy, false);
                             }
                             break;
 
@@ -363,7 +363,7 @@ namespace CaldaVel.EFTAdhoc.Services
                             }
                             else
                             {
-                                objMail.SendMessageAsync(From, To, Cc, Bcc, Subject, strBody.ToString(), SendMeCopy, false);
+                                objMail.SendMessageAsync(From, To, Cc, Bcc, Subject, strBody, SendMeCopy, false);
                             }
                             break;
 
@@ -379,7 +379,7 @@ namespace CaldaVel.EFTAdhoc.Services
                             }
                             else
                             {
-                                objMail.SendMessageAsync(Adhoc.SystemEmail, From, Cc, Bcc, Subject, strBody.ToString(), SendMeCopy, false);
+                                objMail.SendMessageAsync(Adhoc.SystemEmail, From, Cc, Bcc, Subject, strBody, SendMeCopy, false);
                             }
                             break;
 
@@ -395,7 +395,7 @@ namespace CaldaVel.EFTAdhoc.Services
                             }
                             else
                             {
-                                objMail.SendMessageAsync(Adhoc.SystemEmail, From, Cc, Bcc, Subject, strBody.ToString(), SendMeCopy, false);
+                                objMail.SendMessageAsync(Adhoc.SystemEmail, From, Cc, Bcc, Subject, strBody, SendMeCopy, false);
                             }
                             break;
 
@@ -882,10 +882,7 @@ namespace CaldaVel.EFTAdhoc.Services
 
                 try
                 {
-                    Guid g; g = new Guid();
-
-                    g = Guid.NewGuid();
-                    string strGUID = g.ToString().ToUpper();
+                    string strGUID = Guid.NewGuid().ToString().ToUpper();
 
 
                     objeftServer.AuditSATTransaction(strGUID, GlobalFunction.escapeDatabaseString(strFrom), GlobalFunction.escapeDatabaseString(strSubject), GlobalFunction.escapeDatabaseString(strBody), GlobalFunction.escapeDatabaseString(strUserName), GlobalFunction.escapeDatabaseString(strPassword), Adhoc.SiteName, intExpiryDays, RemoteIPAddress, String.Empty);
@@ -920,8 +917,8 @@ namespace CaldaVel.EFTAdhoc.Services
 
 
 
-                    string[] arrayRecipients1 = strCC.Split(';', ',');
-                    foreach (string strRecipient in arrayRecipients1)
+                    string[] arrayCcRecipients = strCC.Split(';', ',');
+                    foreach (string strRecipient in arrayCcRecipients)
                     {
                         if (!(strRecipient == ""))
                         {
@@ -931,8 +928,8 @@ namespace CaldaVel.EFTAdhoc.Services
 
 
 
-                    string[] arrayRecipients2 = strBcc.Split(';', ',');
-                    foreach (string strRecipient in arrayRecipients2)
+                    string[] arrayBccRecipients = strBcc.Split(';', ',');
+                    foreach (string strRecipient in arrayBccRecipients)
                     {
                         if (!(strRecipient == ""))
                         {
@@ -1342,9 +1339,8 @@ namespace CaldaVel.EFTAdhoc.Services
                     if (sSite != Adhoc.SiteName || !Adhoc.SettingsLevel.Equals(sAccountTemplate, StringComparison.InvariantCultureIgnoreCase))
                     {
 
-                        List<String> userNames = new List<String>();
-                        EFTServices.UserTemplate objHomeFolderTemplate = new EFTServices.UserTemplate(sSite, sAccountTemplate);
-                        userNames = objHomeFolderTemplate.GetUserNames();
+                        EFTServices.UserTemplate objUserTemplate = new EFTServices.UserTemplate(sSite, sAccountTemplate);
+                        List<String> userNames = objUserTemplate.GetUserNames();
                         if (userNames.Count > 0)
                         {
                             foreach (string sUser in userNames)
