@@ -210,10 +210,10 @@ namespace CaldaVel.EFTAdhoc.Services
         public string GetMailContentFromTemplate(string sTemplateFileName)
         {
             string sReplace = "";
-            if (File.Exists(Convert.ToString(sTemplateFileName)))
+            if (File.Exists(sTemplateFileName))
             {
                 string Error = "";
-                if (!GlobalFunction.TryReadFileContents(Convert.ToString(sTemplateFileName), ref sReplace, ref Error))
+                if (!GlobalFunction.TryReadFileContents(sTemplateFileName, ref sReplace, ref Error))
                     Trace.TraceInformation(string.Format("Reading Error in the File {0}, ErrorMessage: {1} ", sTemplateFileName, Error), LogLevelTypes.Error);
                 else
                     sReplace = GlobalFunction.FillData(sReplace, MailValues);
@@ -223,13 +223,13 @@ namespace CaldaVel.EFTAdhoc.Services
                 if(!String.IsNullOrEmpty(sTemplateFileName))
                     Trace.TraceInformation(string.Format("File {0} not found, The system will use the default email Templates", sTemplateFileName), LogLevelTypes.Error);
                 
-                if (Convert.ToString(sTemplateFileName) == Configuration.MailContent.UsernameMessageTemplate || Convert.ToString(sTemplateFileName) == Configuration.MailContent.UsernameMessageTemplateTextPlain)
+                if (sTemplateFileName == Configuration.MailContent.UsernameMessageTemplate || sTemplateFileName == Configuration.MailContent.UsernameMessageTemplateTextPlain)
                     sReplace = GetDefaultMailContent(EmailNotificationTemplateTypes.UsernameMessageTemplate);
-                if (Convert.ToString(sTemplateFileName) == Configuration.MailContent.PasswordMessageTemplate || Convert.ToString(sTemplateFileName) == Configuration.MailContent.PasswordMessageTemplateTextPlain)
+                if (sTemplateFileName == Configuration.MailContent.PasswordMessageTemplate || sTemplateFileName == Configuration.MailContent.PasswordMessageTemplateTextPlain)
                     sReplace = GetDefaultMailContent(EmailNotificationTemplateTypes.PasswordMessageTemplate);
-                if (Convert.ToString(sTemplateFileName) == Configuration.MailContent.UsernamePasswordTemplate || Convert.ToString(sTemplateFileName) == Configuration.MailContent.UsernamePasswordTemplateTextPlain)
+                if (sTemplateFileName == Configuration.MailContent.UsernamePasswordTemplate || sTemplateFileName == Configuration.MailContent.UsernamePasswordTemplateTextPlain)
                     sReplace = GetDefaultMailContent(EmailNotificationTemplateTypes.UsernamePasswordTemplate);
-                if (Convert.ToString(sTemplateFileName) == Configuration.MailContent.SingleClickAuthMessageTemplate || Convert.ToString(sTemplateFileName) == Configuration.MailContent.SingleClickAuthMessageTemplateTextPlain)
+                if (sTemplateFileName == Configuration.MailContent.SingleClickAuthMessageTemplate || sTemplateFileName == Configuration.MailContent.SingleClickAuthMessageTemplateTextPlain)
                     sReplace = GetDefaultMailContent(EmailNotificationTemplateTypes.SingleClickAuthMessageTemplate);
                    
                 sReplace = GlobalFunction.FillData(sReplace, MailValues);
