@@ -279,7 +279,7 @@ public partial class _Default : System.Web.UI.Page
     private void SaveSettings(Control parentControl)
     {
         IAppSetting setting = null;
-        IAppSetting emailSetting = null;
+        IAppSetting useLogFilesSetting = null;
         string val = string.Empty;
         foreach (Control control in parentControl.Controls)
         {
@@ -368,8 +368,8 @@ public partial class _Default : System.Web.UI.Page
                         setting.Value = ((DropDownList)control).SelectedValue;
                         if (setting.Key == "LogLevel")
                         {
-                            emailSetting = _configHelper.GetSetting("UseLogFiles");
-                            emailSetting.Value = (LogLevel.SelectedIndex > 0).ToString();
+                            useLogFilesSetting = _configHelper.GetSetting("UseLogFiles");
+                            useLogFilesSetting.Value = (LogLevel.SelectedIndex > 0).ToString();
                         }
                     }
                     else if (control is RadioButtonList)
