@@ -420,7 +420,7 @@ namespace CaldaVel.EFTServices
             {
                 if (LoadInterface())
                 {
-                    Connection.ISite.ChangeUserPassword(userName, NewPassword, 0);
+                    Connection.ISite.ChangeUserPassword(userName, NewPassword, (int)PasswordType.Regular);
                 }
             }
             finally
