@@ -491,17 +491,17 @@ namespace CaldaVel.EFTServices
                 {
                     Permission NewPermission = Connection.ISite.GetBlankPermission(newPermissionSet.Folder, newPermissionSet.Client);
 
-                    ((IPermission)NewPermission).FileUpload = newPermissionSet.FileUpload;
-                    ((IPermission)NewPermission).FileDownload = newPermissionSet.FileDownload;
-                    ((IPermission)NewPermission).FileRename = newPermissionSet.FileRename;
-                    ((IPermission)NewPermission).FileDelete = newPermissionSet.FileDelete;
-                    ((IPermission)NewPermission).FileAppend = newPermissionSet.FileAppend;
-                    ((IPermission)NewPermission).DirCreate = newPermissionSet.DirCreate;
-                    ((IPermission)NewPermission).DirDelete = newPermissionSet.DirDelete;
-                    ((IPermission)NewPermission).DirList = newPermissionSet.DirList;
-                    ((IPermission)NewPermission).DirShowHidden = newPermissionSet.DirShowHidden;
-                    ((IPermission)NewPermission).DirShowInList = newPermissionSet.DirShowInList;
-                    ((IPermission)NewPermission).DirShowReadOnly = newPermissionSet.DirShowReadOnly;
+                    NewPermission.FileUpload = newPermissionSet.FileUpload;
+                    NewPermission.FileDownload = newPermissionSet.FileDownload;
+                    NewPermission.FileRename = newPermissionSet.FileRename;
+                    NewPermission.FileDelete = newPermissionSet.FileDelete;
+                    NewPermission.FileAppend = newPermissionSet.FileAppend;
+                    NewPermission.DirCreate = newPermissionSet.DirCreate;
+                    NewPermission.DirDelete = newPermissionSet.DirDelete;
+                    NewPermission.DirList = newPermissionSet.DirList;
+                    NewPermission.DirShowHidden = newPermissionSet.DirShowHidden;
+                    NewPermission.DirShowInList = newPermissionSet.DirShowInList;
+                    NewPermission.DirShowReadOnly = newPermissionSet.DirShowReadOnly;
 
                     Connection.ISite.SetPermission(NewPermission, RemoveOtherPermissions);
                 }
@@ -668,9 +668,7 @@ namespace CaldaVel.EFTServices
 
         public static bool isOn(ref string mask, PermissionsTypes permission)
         {
-            bool returnFlag = false;
-            returnFlag = (mask[(int)permission] == '1') ? true : false;
-            return returnFlag;
+            return mask[(int)permission] == '1';
         }
 
         public static bool isOn(ref string mask, ref string mask2, PermissionOperatorTypes PermissionOperator, PermissionsTypes permission)
