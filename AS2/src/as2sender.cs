@@ -19,7 +19,9 @@ public class AS2Sender
         {
             RegistryKey hkLocalMachine = Registry.LocalMachine;
             RegistryKey hkAS2 = hkLocalMachine.OpenSubKey(@"SOFTWARE\CaldaVel Inc.\EFT Server 5.0\AS2");
-            string logDirectory = hkAS2.GetValue("LogDirectory").ToString();
+            string logDirectory;
+            using (hkAS2)
+                logDirectory = hkAS2.GetValue("LogDirectory").ToString();
             lock (locker())
             {
                 m_sender.LogDirectory = logDirectory;
