@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Security.Principal;
 using System.Threading;
 using CaldaVel.EFTAdhoc.ActiveDirectory;
@@ -58,6 +59,8 @@ public class ActiveDirectoryTests : IClassFixture<LdapServer>
         Assert.Equal(System.DirectoryServices.AuthenticationTypes.Secure, user.AuthenticationType);
         Assert.Equal(System.DirectoryServices.SearchScope.OneLevel, user.Scope);
         Assert.Equal("secret", user.DomainAdminPass);
+        AD.ConnectionSetting.DomainAdminPass = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("pässword"));
+        Assert.Equal("pässword", LoadedUser().DomainAdminPass);
         Assert.Equal("mail,cn,memberOf", user.Attributes);
         Assert.Equal("mail", user.SenderEmailDisplayAttribute);
         Assert.Equal("alice@example.com", user.GetUserProperty("alice", "mail"));
@@ -78,8 +81,11 @@ public class ActiveDirectoryTests : IClassFixture<LdapServer>
         Assert.Equal("", LoadedUser().GetUserProperty("", "mail"));
         Assert.Empty(LoadedUser().GetUserProperties("nobody", "mail"));
         adUser same = LoadedUser();
+        Func<int> connections = () => System.IO.File.ReadAllLines("/proc/net/tcp").Count(l => l.Contains(":" + m_ldap.Port.ToString("X4") + " 01 "));
+        int before = connections();
         Assert.Equal("alice@example.com", same.GetUserProperty("alice", "mail"));
         Assert.Equal("bob@example.com", same.GetUserProperty("bob", "mail"));
+        Assert.True(connections() <= before, "each search closes its directory connection");
     }
 
     [Fact]

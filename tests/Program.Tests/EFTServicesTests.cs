@@ -67,6 +67,17 @@ public class EFTServicesTests
         Assert.Equal(name, reloaded.Name);
         Assert.Equal(new[] { 2222 }, reloaded.Ports);
         Assert.Equal(SiteStatus.Offline, reloaded.State);
+
+        // A connection on one site finds a user and a settings level of the site that it is given.
+        string level = TestEnvironment.Unique("level");
+        created.CreateUserSetting(level, "");
+        created.CreateUser("other", "Pw-1", 0, "", "Other User", false, false, level);
+        var pool = new PoolUser();
+        Connection connection = pool.Open();
+        connection.ISite = connection.GetISite("MySite");
+        Assert.Equal("Other User", connection.GetIUserSettings(name, "other").FullName);
+        Assert.NotNull(connection.GetISettingsTemplate(name, level));
+        pool.Release();
         created.Delete();
         Assert.False(new Site(name).Exist());
     }
@@ -240,8 +251,21 @@ public class EFTServicesTests
         user.SavePermissions(new PermissionSet { Folder = "/Usr/" + name, FileUpload = true });
         Assert.True(TestEnvironment.Permissions("/Usr/" + name).Single(p => p.Client == name).FileUpload);
 
+        // A day-first culture saves the month-first date that it was given.
+        System.Globalization.CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-GB");
+        try
+        {
+            user.ExpirationDate = new DateTime(2030, 1, 2).ToString();
+            user.SaveGeneralSettings();
+            Assert.Equal("01/02/2030", UserHelper.GetDetail("MySite", name).ExpirationDate);
+        }
+        finally { Thread.CurrentThread.CurrentCulture = culture; }
+
         user.Delete();
         Assert.False(user.Exist());
+        // An error other than "not found" is not taken for an absent user.
+        Assert.Throws<ApplicationException>(() => new User("MySite", "").Exist());
         Assert.Throws<ApplicationException>(() => user.Load());
         Assert.Throws<ApplicationException>(() => user.Delete());
     }

@@ -200,6 +200,8 @@ public class SATEngineTests : IDisposable
                 Assert.Contains("http://127.0.0.1/sat/", all);
                 if (behaviour.Key == EmailBehaviorTypes.SingleClickAuthentication)
                     Assert.Contains("?wtcQID=" + WebUtility.UrlEncode(GlobalFunction.Encode64(user + ":" + password)), all, StringComparison.OrdinalIgnoreCase);
+                if (format == EmailTemplateTypes.PlainText)
+                    Assert.DoesNotContain("<a ", all);
                 Assert.Equal(format == EmailTemplateTypes.HTML, mail[0].Data.Contains("text/html"));
                 Assert.StartsWith("(STATE=2)", UserHelper.GetDetail("MySite", user).FullName);
             }
@@ -250,6 +252,8 @@ public class SATEngineTests : IDisposable
         Assert.Contains("cid:" + logo.ContentId + "'", html.Text);
         Assert.Contains("CaldaVel® Secure Ad Hoc Transfer", html.Text);
         Assert.Contains("expire in 7 days", html.Text);
+        // The sent message no longer holds the logo file open.
+        using (File.Open(Path.Combine(m_templates, "logo.gif"), FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
     }
 
     [Fact]
@@ -266,6 +270,10 @@ public class SATEngineTests : IDisposable
             new List<EFTFileInfo> { new EFTFileInfo("a.txt", 1, DateTime.Now), new EFTFileInfo("b.txt", 2, DateTime.Now) });
         Assert.Equal("User " + user + " / " + password + " at http://127.0.0.1/sat/; files: a.txt\nb.txt\n; logo []; expires 7",
             Body(WaitForMail(1).Single()).TrimEnd().Replace("\r\n", "\n"));
+
+        // A template file that can't be read gives way to the default template.
+        using (File.Open(Configuration.MailContent.UsernamePasswordTemplateTextPlain, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Contains("Your credentials", new MailHelper { MailValues = new System.Collections.Hashtable() }.GetMailContentFromTemplate(Configuration.MailContent.UsernamePasswordTemplateTextPlain));
 
         // A second send, or one for an account not in state 1, is refused.
         Assert.Throws<ApplicationException>(() => EFTAdhoc.sendEmailNotifications(user, password, "bob@example.com", "alice@example.com", "", "", "S", "B", false, false, new List<EFTFileInfo>()));
@@ -441,7 +449,10 @@ public class SATEngineTests : IDisposable
         Assert.True(GlobalFunction.IsURL("https://sat.example.com:8080/path"));
         Assert.False(GlobalFunction.IsURL("not a url"));
         Assert.Equal("secret", GlobalFunction.Decode64(GlobalFunction.Encode64("secret")));
+        Assert.Equal("Zoë Müller", GlobalFunction.Decode64(GlobalFunction.Encode64("Zoë Müller")));
         string decoded;
+        Assert.True(GlobalFunction.TryDecode64(Convert.ToBase64String(Encoding.UTF8.GetBytes("pässword")), out decoded));
+        Assert.Equal("pässword", decoded);
         Assert.False(GlobalFunction.TryDecode64("abc", out decoded));
         Assert.False(GlobalFunction.TryDecode64("ab!d", out decoded));
         Assert.Equal("Hi Bob, Bob", GlobalFunction.FillData("Hi %name%, %NAME%", new System.Collections.Hashtable { { @"\%NAME\%", "Bob" } }));
@@ -456,6 +467,15 @@ public class SATEngineTests : IDisposable
         Task<string> none = Task.Run(() => GlobalFunction.rndPasswd(8, 0, 0, 0, 0, true));
         Assert.True(((IAsyncResult)none).AsyncWaitHandle.WaitOne(5000));
         Assert.IsType<ArgumentException>(none.Exception.InnerException);
+
+        // The older generator: an upper-case letter, then letters with some digits.
+        var older = new List<string>();
+        for (int i = 0; i < 30; i++, Thread.Sleep(2))
+#pragma warning disable 612
+            older.Add(GlobalFunction.rndPasswd(12, false));
+#pragma warning restore 612
+        Assert.All(older, p => Assert.Matches("^[A-Z][A-Z0-9]{11}$", p));
+        Assert.Contains(older, p => p.Substring(1).Any(char.IsLetter));
     }
 
     [Fact]

@@ -195,6 +195,7 @@ namespace CaldaVel.EFTServices
         {
             if (!string.IsNullOrEmpty(SiteName))
             {
+                this.ISite = this.GetISite(SiteName);
                 return this.GetIUserSettings(UserName);
             }
             else
@@ -234,6 +235,7 @@ namespace CaldaVel.EFTServices
         {
             if (!string.IsNullOrEmpty(SiteName))
             {
+                this.ISite = this.GetISite(SiteName);
                 return this.GetISettingsTemplate(UserSettingsTemplate);
             }
             else

@@ -290,6 +290,7 @@ namespace CaldaVel.EFTServices
 
                     // Check Health
                     checkHealth();
+                    NumberofPooledConnections.Close();
                 }
 
                 return newConnection;

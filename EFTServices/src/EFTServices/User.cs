@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using static CaldaVel.EFTAdhoc.Common.Configuration;
 
 namespace CaldaVel.EFTServices
@@ -21,7 +22,7 @@ namespace CaldaVel.EFTServices
             get
             {
                 if (_ExpirationDate.Year <= 1900) { return ""; }
-                else { return _ExpirationDate.ToString("MM/dd/yyyy"); }
+                else { return _ExpirationDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture); }
             }
             set
             {
@@ -177,7 +178,7 @@ namespace CaldaVel.EFTServices
                         }
                         else
                         {
-                            objExpirationDate = Convert.ToDateTime(ExpirationDate);
+                            objExpirationDate = Convert.ToDateTime(ExpirationDate, CultureInfo.InvariantCulture);
                         }
                     }
                     else
@@ -188,7 +189,7 @@ namespace CaldaVel.EFTServices
                         }
                         else
                         {
-                            objExpirationDate = Convert.ToDateTime(ExpirationDate);
+                            objExpirationDate = Convert.ToDateTime(ExpirationDate, CultureInfo.InvariantCulture);
                         }
                     }
                     Connection.IUserSetting.SetExpirationDate(ref objExpirationDate, CanExpire);
@@ -341,9 +342,11 @@ namespace CaldaVel.EFTServices
                     return false;
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                return false;
+                if (ex.Message == "Could not find the specified user/group in the permissions tree")
+                    return false;
+                throw;
             }
             finally
             {

@@ -118,7 +118,7 @@ namespace CaldaVel.EFTAdhoc.ActiveDirectory
                 try
                 {
                     Byte[] pwd = Convert.FromBase64CharArray(ActiveDirectoryExtensions.ConnectionSetting.DomainAdminPass.ToCharArray(), 0, ActiveDirectoryExtensions.ConnectionSetting.DomainAdminPass.Length);
-                    m_sDomainAdminPass = System.Text.ASCIIEncoding.ASCII.GetString(pwd);
+                    m_sDomainAdminPass = System.Text.Encoding.UTF8.GetString(pwd);
                 }
                 catch(FormatException)
                 {
@@ -143,6 +143,7 @@ namespace CaldaVel.EFTAdhoc.ActiveDirectory
       public SearchResult FindOne()
       {
           DirectorySearcher ds = null;
+          DirectoryEntry de = null;
 
           if (ActiveDirectoryExtensions.ConnectionSettingEnabled)
           {
@@ -154,7 +155,8 @@ namespace CaldaVel.EFTAdhoc.ActiveDirectory
                   }
               }
               
-              ds = new DirectorySearcher(new DirectoryEntry(m_sPath, m_sDomainAdminUser, m_sDomainAdminPass) { AuthenticationType = m_sAuthenticationMethod });
+              de = new DirectoryEntry(m_sPath, m_sDomainAdminUser, m_sDomainAdminPass) { AuthenticationType = m_sAuthenticationMethod };
+              ds = new DirectorySearcher(de);
           }
           else
           {
@@ -168,7 +170,9 @@ namespace CaldaVel.EFTAdhoc.ActiveDirectory
               if (attribute.Trim() != "") ds.PropertiesToLoad.Add(attribute.Trim());
           }
 
-          return ds.FindOne();
+          using (de)
+          using (ds)
+              return ds.FindOne();
       }
 
       public SearchResult FindOne(String Filter)

@@ -173,17 +173,17 @@ namespace CaldaVel.EFTAdhoc.Common
                 intNMT = allowedNums.Length;
 
                 Random n = new Random(Environment.TickCount);
-                strP = Convert.ToString(allowedLTRs[Convert.ToInt32((Math.Floor((n.NextDouble() * intLMT) + 1)))]);
+                strP = Convert.ToString(allowedLTRs[Convert.ToInt32((Math.Floor(n.NextDouble() * intLMT)))]);
 
                 while (strP.Length != intPassLength)
                 {
-                    if (Math.Floor(n.Next() * 10d) > 8)
+                    if (Math.Floor(n.NextDouble() * 10d) > 8)
                     {
-                        chrX = allowedNums[Convert.ToInt32((Math.Floor((n.NextDouble() * intNMT) + 1)))];
+                        chrX = allowedNums[Convert.ToInt32((Math.Floor(n.NextDouble() * intNMT)))];
                     }
                     else
                     {
-                        chrX = allowedLTRs[Convert.ToInt32((Math.Floor((n.NextDouble() * intLMT) + 1)))];
+                        chrX = allowedLTRs[Convert.ToInt32((Math.Floor(n.NextDouble() * intLMT)))];
                     }
                     strP = strP + chrX;
                 }
@@ -316,7 +316,7 @@ namespace CaldaVel.EFTAdhoc.Common
         /// </summary>
         public static string Encode64(string s)
         {
-            byte [] b = System.Text.Encoding.ASCII.GetBytes(s);
+            byte [] b = System.Text.Encoding.UTF8.GetBytes(s);
             return Convert.ToBase64String(b);
         }
  
@@ -326,7 +326,7 @@ namespace CaldaVel.EFTAdhoc.Common
         public static string Decode64(string s)
         {
             byte [] b = Convert.FromBase64String(s);
-            return System.Text.Encoding.ASCII.GetString(b);
+            return System.Text.Encoding.UTF8.GetString(b);
         }
 
         public static bool TryDecode64(string s, out string result)
@@ -336,7 +336,7 @@ namespace CaldaVel.EFTAdhoc.Common
                 try
                 {
                     byte[] b = Convert.FromBase64String(s);
-                    result = System.Text.Encoding.ASCII.GetString(b);
+                    result = System.Text.Encoding.UTF8.GetString(b);
                     return true;
                 }
                 catch (FormatException)

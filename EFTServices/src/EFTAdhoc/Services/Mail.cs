@@ -195,7 +195,7 @@ namespace CaldaVel.EFTAdhoc.Services
                     sReplace += "Download URL:  \n";
                     sReplace += "%URL%  \n";
                     sReplace += "Single-Click URL:  \n";
-                    sReplace += "<a href='%SINGLE_CLICK_URL%'>%URL%</a> \n";
+                    sReplace += "%SINGLE_CLICK_URL% \n";
                     sReplace += " \n";
                     sReplace += "The login above will expire in %EXPIRY_DAYS% days. \n";
                     sReplace += " \n";
@@ -210,17 +210,14 @@ namespace CaldaVel.EFTAdhoc.Services
         public string GetMailContentFromTemplate(string sTemplateFileName)
         {
             string sReplace = "";
-            if (File.Exists(sTemplateFileName))
-            {
-                string Error = "";
-                if (!GlobalFunction.TryReadFileContents(sTemplateFileName, ref sReplace, ref Error))
-                    Trace.TraceInformation(string.Format("Reading Error in the File {0}, ErrorMessage: {1} ", sTemplateFileName, Error), LogLevelTypes.Error);
-                else
-                    sReplace = GlobalFunction.FillData(sReplace, MailValues);
-            }
+            string Error = "";
+            if (File.Exists(sTemplateFileName) && GlobalFunction.TryReadFileContents(sTemplateFileName, ref sReplace, ref Error))
+                sReplace = GlobalFunction.FillData(sReplace, MailValues);
             else
             {
-                if(!String.IsNullOrEmpty(sTemplateFileName))
+                if (Error != "")
+                    Trace.TraceInformation(string.Format("Reading Error in the File {0}, ErrorMessage: {1} ", sTemplateFileName, Error), LogLevelTypes.Error);
+                else if(!String.IsNullOrEmpty(sTemplateFileName))
                     Trace.TraceInformation(string.Format("File {0} not found, The system will use the default email Templates", sTemplateFileName), LogLevelTypes.Error);
                 
                 if (sTemplateFileName == Configuration.MailContent.UsernameMessageTemplate || sTemplateFileName == Configuration.MailContent.UsernameMessageTemplateTextPlain)
@@ -271,6 +268,7 @@ namespace CaldaVel.EFTAdhoc.Services
         {
             SmtpClient SMTP;
             SMTP = new SmtpClient(Configuration.SMTP.Server, Configuration.SMTP.Port);
+            MailMessage mailMessage = new MailMessage();
             try
             {
                 Trace.TraceInformation("START -> Send Message", LogLevelTypes.Events);
@@ -307,7 +305,6 @@ namespace CaldaVel.EFTAdhoc.Services
                 GlobalFunction.Log(string.Format("SENDMECOPY  : [{0}] ", p_SendmeCopy), LogLevelTypes.Verbose);
                 GlobalFunction.Log(string.Format("SAVETODISK  : [{0}] ", SavetoDisk), LogLevelTypes.Verbose);
 
-                MailMessage mailMessage = new MailMessage();
                 mailMessage.AlternateViews.Add(altView);
                 // Mono leaves out a view's linked resources (the logo) when the message has no Body.
                 if (altView.LinkedResources.Count > 0)
@@ -373,6 +370,10 @@ namespace CaldaVel.EFTAdhoc.Services
             }
             finally
             {
+                // Mono's MailMessage.Dispose leaves its views, and the logo file they hold, open.
+                foreach (AlternateView view in mailMessage.AlternateViews)
+                    view.Dispose();
+                mailMessage.Dispose();
                 SMTP.Dispose();
             }
             Trace.TraceInformation(@"END-> Send Message", LogLevelTypes.Events);
